@@ -1,0 +1,116 @@
+/*
+ * Makes sure a table's primary key covers a given set of columns, dropping and recreating the key
+ * when it does not. IsValid must run before Execute. It records in keyState whether the key is
+ * missing, outdated or fine, and keeps the existing index name for the drop. Execute then drops
+ * the old key if needed and runs the statement set by SetQuery, all inside the caller's
+ * transaction.
+ */
+using System;
+using System.Data.SqlClient;
+
+namespace DatabaseUpdater.DatabaseObjects
+{
+	public class PrimaryKey : IDatabaseObject
+	{
+		private SqlConnection connection;
+		private string tableName = string.Empty;
+		private string query = string.Empty;
+		private string[] indices;
+		private string keyName = string.Empty;
+		private State keyState = State.Create;
+
+		public PrimaryKey(SqlConnection connection, string tableName, string[] indices)
+		{
+			this.connection	= connection;
+			this.tableName	= tableName;
+			this.indices	= indices;
+		}
+
+		public bool IsValid(SqlTransaction transaction)
+		{
+			SqlCommand command1 = new SqlCommand("select * from dbo.sysobjects where id = object_id(@objectName)", connection);
+			command1.Parameters.AddWithValue("@objectName", "[dbo].[" + tableName + "]");
+			command1.Transaction = transaction;
+			SqlDataReader reader = command1.ExecuteReader();
+			// A missing table returns true at once without touching keyState. Execute then runs
+			// the create statement with whatever state was set before, which is Create initially.
+			bool tableExists = reader.Read();
+			reader.Close();
+			if (tableExists)
+			{
+				SqlCommand command = new SqlCommand("EXEC sp_helpindex @objectName", connection);
+				command.Parameters.AddWithValue("@objectName", tableName);
+				command.Transaction = transaction;
+				SqlDataReader reader2	= command.ExecuteReader();
+				keyState = State.Create;                
+				// Only the first row of sp_helpindex is examined, and each column is matched by
+				// substring. With index_keys "Id, Name" and indices {"Id"}, every column is found
+				// and the key is left alone. With {"Code"}, the key is marked for update.
+				if (reader2.Read())
+				{
+					string index_keys = reader2["index_keys"].ToString();
+					for (int i = 0; i < indices.Length; i++)
+					{
+						if (index_keys.IndexOf(indices[i]) < 0)
+						{
+							keyState = State.Update;
+							keyName = reader2["index_name"].ToString();
+							reader2.Close();
+							return true;
+						}
+					}
+					reader2.Close();
+					keyState = State.Leave;
+					return false;
+				}
+				else
+				{
+					reader2.Close();
+					keyState = State.Create;
+					return true;
+				}
+			}
+			else
+			{
+				return true;
+			}
+		}
+
+		public void SetQuery(string aQuery)
+		{
+			query = aQuery;
+		}
+
+		public bool Execute(SqlTransaction transaction)
+		{
+			try
+			{
+				if (keyState == State.Update)
+				{
+					// Closing brackets in the names are doubled so the bracket-quoted identifiers
+					// stay intact.
+					SqlCommand command = new SqlCommand("ALTER TABLE [" + tableName.Replace("]", "]]") + "] DROP [" + keyName.Replace("]", "]]") + "]", connection);
+					command.Transaction = transaction;
+					command.ExecuteNonQuery();
+				}
+			}
+			catch (Exception exception)
+			{
+				UpdateEngine.Instance.LogMessage("Could not drop primary key \n" + exception.ToString());
+				return false;
+			}
+			try
+			{
+				SqlCommand command = new SqlCommand(query, connection);
+				command.Transaction = transaction;
+				command.ExecuteNonQuery();
+				return true;
+			}
+			catch (Exception exception)
+			{
+				UpdateEngine.Instance.LogMessage("Could not create primary key \n" + exception.ToString());
+				return false;
+			}
+		}
+	}
+}

@@ -1,0 +1,309 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Reflection;
+using DatabaseUpdater.DatabaseObjects;
+
+namespace DatabaseUpdater.VersionUpdates.Version_1048
+{
+    public class Updater : IDatabaseUpdater
+    {
+        private const string FOLDERLOCATION = "ChromogenicMediaFiles.";
+
+        private SqlConnection connection;
+
+        private UpdateProgressEventHandler upgradeProgressEvent;
+
+        public event UpdateProgressEventHandler UpgradeProgressEvent
+        {
+            add
+            {
+                this.upgradeProgressEvent += value;
+            }
+            remove
+            {
+                if (this.upgradeProgressEvent == null)
+                {
+                    return;
+                }
+                this.upgradeProgressEvent -= value;
+            }
+        }
+
+        public SqlConnection Connection
+        {
+            get
+            {
+                return this.connection;
+            }
+            set
+            {
+                this.connection = value;
+            }
+        }
+
+        public string VersionFrom
+        {
+            get
+            {
+                return "1.0.47";
+            }
+        }
+
+        public string VersionTo
+        {
+            get
+            {
+                return "1.0.48";
+            }
+        }
+
+        public bool ExecuteUpdate()
+        {
+            SqlTransaction t = this.connection.BeginTransaction("UPDATING_TO_VERSION_" + this.VersionTo);
+            bool result;
+            try
+            {
+                if (this.upgradeProgressEvent != null)
+                {
+                    this.upgradeProgressEvent(this, new UpdateProgressEventArgs(0, "Adding new objects"));
+                }
+                IDatabaseObject[] updates = UpdateEngine.ReadDatabaseUpdates("DatabaseUpdater.VersionUpdates.Version_1048.Scripts.xml", this.connection);
+                this.RunUpdates(updates, t);
+                this.AddChromogenicDefinitions(t);
+                t.Commit();
+                if (this.upgradeProgressEvent != null)
+                {
+                    this.upgradeProgressEvent(this, new UpdateProgressEventArgs(0, "Update to version " + this.VersionTo + " is complete."));                    
+                }
+                this.UpdateAdmins(this.connection);
+            }
+            catch (Exception ex)
+            {
+                UpdateEngine.Instance.LogMessage(ex.ToString());
+                t.Rollback();
+                if (this.upgradeProgressEvent != null)
+                {
+                    this.upgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + this.VersionTo + " HAS FAILED!"));
+                }
+                result = false;
+                return result;
+            }
+            result = true;
+            return result;
+        }
+
+        private void AddChromogenicDefinitions(SqlTransaction transaction)
+        {
+            string[] manifestResourceNames = Assembly.GetExecutingAssembly().GetManifestResourceNames();
+            foreach (string str in manifestResourceNames)
+            {
+                if (str.Contains(typeof(Updater).Namespace + "." + FOLDERLOCATION))
+                {
+                    int startIndex = str.IndexOf(FOLDERLOCATION) + FOLDERLOCATION.Length;
+                    int agarID = int.Parse(str.Substring(startIndex, str.IndexOf("_", startIndex) - startIndex));
+                    AddChromogenicDefinition(Assembly.GetExecutingAssembly().GetManifestResourceStream(str), agarID, transaction);
+                }
+            }
+        }
+
+        private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
+        {
+            BinaryReader reader = new BinaryReader(resourceStream);
+
+            var xmlBinary = reader.ReadBytes((int)(resourceStream.Length));
+
+            var command =
+                new SqlCommand(
+                    "UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, this.connection, transaction);
+
+            command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
+            command.ExecuteNonQuery();
+        }
+
+        public bool DatabaseNeedsUpdating()
+        {
+            bool result = false;
+            SqlCommand command = new SqlCommand("SELECT * FROM DatabaseVersion WHERE Version='" + this.VersionTo + "'", this.connection);
+            bool result2;
+            try
+            {
+                SqlDataReader reader = command.ExecuteReader();
+                if (!reader.Read())
+                {
+                    result = true;
+                }
+                reader.Close();
+                result2 = result;
+            }
+            catch (SqlException)
+            {
+                UpdateEngine.Instance.LogMessage("The " + this.VersionTo + " update does not exist. Updates will be applied.");
+                result2 = true;
+            }
+            return result2;
+        }
+
+        private void RunUpdates(IDatabaseObject[] dbObjects, SqlTransaction transaction)
+        {
+            int i = 1;
+            IDatabaseObject[] array = dbObjects;
+            for (int j = 0; j < array.Length; j++)
+            {
+                IDatabaseObject dbObject = array[j];
+                if (this.upgradeProgressEvent != null)
+                {
+                    this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
+					{
+						"Validating Update ", 
+						i, 
+						" of ", 
+						dbObjects.Length
+					})));
+                }
+                if (dbObject.IsValid(transaction))
+                {
+                    if (this.upgradeProgressEvent != null)
+                    {
+                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
+						{
+							"Executing Update ", 
+							i, 
+							" of ", 
+							dbObjects.Length
+						})));
+                    }
+                    bool result = dbObject.Execute(transaction);
+                    if (!result)
+                    {
+                        if (this.upgradeProgressEvent != null)
+                        {
+                            this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
+							{
+								"Update ", 
+								i, 
+								" of ", 
+								dbObjects.Length, 
+								" failed"
+							})));
+                        }
+                        throw new Exception("Database update has failed");
+                    }
+                    if (this.upgradeProgressEvent != null)
+                    {
+                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
+						{
+							"Update ", 
+							i, 
+							" of ", 
+							dbObjects.Length, 
+							" completed"
+						})));
+                    }
+                }
+                else
+                {
+                    if (this.upgradeProgressEvent != null)
+                    {
+                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
+						{
+							"Update ", 
+							i, 
+							" of ", 
+							dbObjects.Length, 
+							" is not required"
+						})));
+                    }
+                }
+                i++;
+            }
+        }
+
+        private void UpdateUsers(SqlConnection connection)
+        {
+            string sql = 
+                @"BEGIN
+                            DECLARE @loginName SYSNAME
+                            SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Admins'
+                            ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                         END";
+            Query query = new Query(connection);
+            try
+            {
+                query.SetQuery(sql);
+                if (!query.Execute(null))
+                {
+                    UpdateEngine.Instance.LogMessage(string.Format("Problem updating Login: {0}", sql));
+                }
+            }
+            catch
+            {
+                UpdateEngine.Instance.LogMessage(string.Format("Problem adding Login: {0}", sql));
+            }
+
+            sql =
+                @"BEGIN
+                        DECLARE @loginName SYSNAME
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
+                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                    END";
+            try
+            {
+                query.SetQuery(sql);
+                if (!query.Execute(null))
+                {
+                    UpdateEngine.Instance.LogMessage(string.Format("Problem adding Login: {0}", sql));
+                }
+            }
+            catch
+            {
+                UpdateEngine.Instance.LogMessage(string.Format("Problem adding Login: {0}", sql));
+            }
+
+            sql =
+                @"BEGIN
+                        DECLARE @loginName SYSNAME
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
+                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                    END";
+            try
+            {
+                query.SetQuery(sql);
+                if (!query.Execute(null))
+                {
+                    UpdateEngine.Instance.LogMessage(string.Format("Problem adding Login: {0}", sql));
+                }
+            }
+            catch
+            {
+                UpdateEngine.Instance.LogMessage(string.Format("Problem adding Login: {0}", sql));
+            }
+        }
+
+        private void UpdateAdmins(SqlConnection connection)
+        {
+            string sql =
+                @"BEGIN
+                             IF NOT EXISTS (SELECT * FROM sys.server_principals WHERE [name] = 'BUILTIN\Administrators')
+                             BEGIN
+                               EXEC sp_grantlogin 'BUILTIN\Administrators' 
+
+                               EXEC sp_addsrvrolemember 'BUILTIN\Administrators', @rolename = N'sysadmin'
+                             END
+                           END";
+            Query query = new Query(connection);
+            try
+            {
+                query.SetQuery(sql);
+                if (!query.Execute(null))
+                {
+                    UpdateEngine.Instance.LogMessage(string.Format("Problem updating Administrators: {0}", sql));
+                }
+            }
+            catch
+            {
+                UpdateEngine.Instance.LogMessage(string.Format("Problem adding Administrators: {0}", sql));
+            }
+        }
+    }
+}

@@ -1,0 +1,128 @@
+namespace DatabaseUpdater.VersionUpdates.Version_109
+{
+    public class Updater : IDatabaseUpdater
+    {
+        private System.Data.SqlClient.SqlConnection connection = null;
+        private UpdateProgressEventHandler pUpgradeProgressBarBackgroundWorker = null;
+
+        public event UpdateProgressEventHandler UpgradeProgressEvent
+        {
+            add { pUpgradeProgressBarBackgroundWorker += value; }
+            remove { pUpgradeProgressBarBackgroundWorker -= value; }
+        }
+
+        #region IDatabaseUpdater Members
+        public System.Data.SqlClient.SqlConnection Connection
+        {
+            get { return this.connection; }
+            set { this.connection = value; }
+        }
+
+        public bool ExecuteUpdate()
+        {
+            System.Data.SqlClient.SqlTransaction transaction = connection.BeginTransaction(
+                "UPDATING_TO_VERSION_" + this.VersionTo);
+            
+            try
+            {
+                if (pUpgradeProgressBarBackgroundWorker != null)
+                    pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(0, "Adding new objects"));
+
+                // read updates
+                DatabaseUpdater.DatabaseObjects.IDatabaseObject[] dbObjects =
+                    UpdateEngine.ReadDatabaseUpdates("DatabaseUpdater.VersionUpdates.Version_109.Scripts.xml", this.connection);
+                this.RunUpdates(dbObjects, transaction);
+
+                if (pUpgradeProgressBarBackgroundWorker != null)
+                    pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(0, "Update to version " + this.VersionTo + " is complete."));
+
+                transaction.Commit();
+            }
+            catch (System.Exception e)
+            {
+                UpdateEngine.Instance.LogMessage(e.ToString());
+                transaction.Rollback();
+                if (pUpgradeProgressBarBackgroundWorker != null)
+                    pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(0,
+                        "UPGRADE TO VERSION " + this.VersionTo + " HAS FAILED!"));
+                return false;
+            }
+
+            return true;
+        }
+
+        public bool DatabaseNeedsUpdating()
+        {
+            bool needsUpdating = false;
+            System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(
+                "SELECT * FROM DatabaseVersion WHERE Version=@version", this.connection);
+            cmd.Parameters.AddWithValue("@version", this.VersionTo);
+            try
+            {
+                System.Data.SqlClient.SqlDataReader reader = cmd.ExecuteReader();
+                if (!reader.Read()) needsUpdating = true;
+                reader.Close();
+                return needsUpdating;
+            }
+            catch (System.Data.SqlClient.SqlException)
+            {
+                UpdateEngine.Instance.LogMessage("The " + this.VersionTo + " update does not exist. Updates will be applied.");
+                return true;
+            }
+        }
+
+        public string VersionFrom
+        {
+            get { return "1.0.8"; }
+        }
+
+        public string VersionTo
+        {
+            get { return "1.0.9"; }
+        }
+        #endregion
+
+        private void RunUpdates(DatabaseUpdater.DatabaseObjects.IDatabaseObject[] dbObjects,
+            System.Data.SqlClient.SqlTransaction transaction)
+        {
+            int i = 1;
+            foreach (DatabaseUpdater.DatabaseObjects.IDatabaseObject dbObject in dbObjects)
+            {
+                if (pUpgradeProgressBarBackgroundWorker != null)
+                    pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(
+                        (i * 100 / dbObjects.Length), "Validating Update " + i + " of " + dbObjects.Length));
+
+                if (dbObject.IsValid(transaction))
+                {
+                    if (pUpgradeProgressBarBackgroundWorker != null)
+                        pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(
+                            (i * 100 / dbObjects.Length), "Executing Update " + i + " of " + dbObjects.Length));
+
+                    bool success = dbObject.Execute(transaction);
+                    if (!success)
+                    {
+                        if (pUpgradeProgressBarBackgroundWorker != null)
+                            pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(
+                                (i * 100 / dbObjects.Length), "Update " + i + " of " + dbObjects.Length + " failed"));
+
+                        throw new System.Exception("Database update has failed");
+                    }
+                    else
+                    {
+                        if (pUpgradeProgressBarBackgroundWorker != null)
+                            pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(
+                                (i * 100 / dbObjects.Length), "Update " + i + " of " + dbObjects.Length + " completed"));
+                    }
+                }
+                else
+                {
+                    if (pUpgradeProgressBarBackgroundWorker != null)
+                        pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(
+                            (i * 100 / dbObjects.Length), "Update " + i + " of " + dbObjects.Length + " is not required"));
+                }
+
+                i++;
+            }
+        }
+    }
+}
