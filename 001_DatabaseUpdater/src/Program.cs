@@ -12,6 +12,8 @@ using log4net;
 
 using DatabaseUpdater.Settings;
 
+[assembly: log4net.Config.XmlConfigurator()]
+
 namespace DatabaseUpdater
 {
     static class Program

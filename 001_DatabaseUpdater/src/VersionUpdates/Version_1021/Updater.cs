@@ -2,7 +2,6 @@ using System;
 using log4net.Core;
 using System.Data.SqlClient;
 using DatabaseUpdater.DatabaseObjects;
-using DatabaseUpdater.GUI;
 
 namespace DatabaseUpdater.VersionUpdates.Version_1021
 {

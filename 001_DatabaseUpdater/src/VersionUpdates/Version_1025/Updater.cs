@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 using DatabaseUpdater.DatabaseObjects;
-using DatabaseUpdater.GUI;
 
 namespace DatabaseUpdater.VersionUpdates.Version_1025
 {

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Reflection;
 using System.Windows.Forms;
 using DatabaseUpdater.DatabaseObjects;
-using DatabaseUpdater.ExceptionHandling;
 using DatabaseUpdater;
 using System.Windows.Forms.VisualStyles;
 using System.IO;
