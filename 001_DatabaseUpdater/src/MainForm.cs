@@ -76,7 +76,7 @@ namespace DatabaseUpdater {
             // "HOST1" gives "...;database=Shop;server=HOST1;Connect Timeout=5", which uses Windows
             // authentication and waits at most 5 seconds to connect.
             get {
-                connectionString = "Connection Reset=True;Persist Security Info=False;Integrated Security=True;database=$dbName;server=$serverName;Connect Timeout=5";
+                connectionString = "Persist Security Info=False;Integrated Security=True;database=$dbName;server=$serverName;Connect Timeout=5";
                 connectionString = connectionString.Replace("$dbName", labelDatabase.Text);
                 connectionString = connectionString.Replace("$serverName", labelServer.Text);
                 return connectionString;

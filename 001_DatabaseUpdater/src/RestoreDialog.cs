@@ -64,7 +64,7 @@ namespace DatabaseUpdater
 			// Pooled connections to the database would keep it in use during the restore.
 			SqlConnection.ClearAllPools();
 			SqlConnection connection = new SqlConnection();
-			connection.ConnectionString = string.Format("Connection Reset=True;Persist Security Info=False;Integrated Security=True;database=master;server={0};Connect Timeout=5", server);
+			connection.ConnectionString = string.Format("Persist Security Info=False;Integrated Security=True;database=master;server={0};Connect Timeout=5", server);
 			try
 			{
 				connection.Open();

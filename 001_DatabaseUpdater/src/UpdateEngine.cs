@@ -554,7 +554,7 @@ namespace DatabaseUpdater
             SqlConnection connection = new SqlConnection();
             // Connects to master with Windows authentication and a five-second timeout, because
             // the target database may not exist yet.
-            connection.ConnectionString = string.Format("Connection Reset=True;Persist Security Info=False;Integrated Security=True;database=master;server={0};Connect Timeout=5", server);
+            connection.ConnectionString = string.Format("Persist Security Info=False;Integrated Security=True;database=master;server={0};Connect Timeout=5", server);
 
             // The name is escaped in two ways: closing brackets are doubled for the bracketed
             // identifier, and single quotes are doubled for the N'...' literal. So a]b'c becomes
