@@ -120,7 +120,9 @@ namespace DatabaseUpdater {
                         // form opens for normal use.
                         result = UpdateEngine.CreateDatabase( serverName, databaseName );
                         if ( result ) {
-                            //  Call the Update button click
+                            //  Call the Update button click; the run reports back through
+                            //  BeginInvoke, which needs the window handle.
+                            this.CreateHandle();
                             this.buttonUpdate_Click( null, null );
                         }
                     }
@@ -248,6 +250,9 @@ namespace DatabaseUpdater {
         /// finished run ends the program.
         /// </summary>
         private void UpdateComplete( object sender, EventArgs e ) {
+            // An unattended run may have closed the form already; a message box then would
+            // swallow the message loop's quit and keep the process alive.
+            if ( this.IsDisposed ) return;
             MessageBox.Show( this.Text );
             Close();
         }

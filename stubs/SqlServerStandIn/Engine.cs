@@ -241,8 +241,7 @@ namespace SqlServerStandIn
         static TsqlError Map(SqliteException e)
         {
             string m = e.Message;
-            int colon = m.IndexOf(": ", m.IndexOf("Error", StringComparison.Ordinal) + 1, StringComparison.Ordinal);
-            string detail = m.Substring(m.LastIndexOf(": ", StringComparison.Ordinal) + 2).Trim().TrimEnd('.');
+            string detail = m.Substring(m.LastIndexOf(": ", StringComparison.Ordinal) + 2).Trim().TrimEnd('.', '\'');
             if (m.Contains("no such table")) return new TsqlError(208, "Invalid object name '" + detail + "'.");
             if (m.Contains("no such column")) return new TsqlError(207, "Invalid column name '" + detail + "'.");
             if (m.Contains("already exists")) return new TsqlError(2714, "There is already an object named '" + m.Split(' ').Reverse().Skip(2).First() + "' in the database.");
