@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using Xunit;
+
+namespace DatabaseUpdater.Tests
+{
+    public class UpdateTests
+    {
+        static UpdateEngine Engine { get { return UpdateEngine.Instance; } }
+
+        /// <summary>As MainForm.StartUpdateProcess drives the engine; the index found, or -2 when the database is refused.</summary>
+        static int Update(string database, out bool success)
+        {
+            success = false;
+            Assert.True(Engine.TestConnection(Server.ConnectionString(database)));
+            if (!Engine.DatabaseValidForUpdate()) return -2;
+            int index = Engine.LookForDatabaseUpdatesToApply();
+            success = Engine.StartUpdate();
+            Engine.CloseConnections();
+            return index;
+        }
+
+        static int Versions(string database)
+        {
+            return Convert.ToInt32(Server.Scalar(database, "SELECT COUNT(*) FROM DatabaseVersion"));
+        }
+
+        [Fact]
+        public void D5_ANewDatabaseGetsAllStepsThenNeedsNothing()
+        {
+            string name = Server.NewDatabase("Update");
+            Assert.Equal(0, Update(name, out bool success));
+            Assert.True(success);
+            Assert.Equal(77, Versions(name));
+            Assert.Equal("1.0.76", Server.Scalar(name, "SELECT Version FROM DatabaseVersion WHERE ID = 77"));
+            Assert.Equal(1, Convert.ToInt32(Server.Scalar(name, "SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'Batch' AND COLUMN_NAME = 'CountLimitation'")));
+            Assert.Equal(-1, Update(name, out success));
+            Assert.True(success);
+        }
+
+        [Fact]
+        public void LookupStopsAtTheFirstMissingVersion()
+        {
+            string name = Server.NewDatabase("At30");
+            Update(name, out bool success);
+            Server.Scalar(name, "DELETE FROM DatabaseVersion WHERE ID > 31");
+            Assert.Equal(31, Update(name, out success));
+            Assert.True(success);
+            Assert.Equal(77, Versions(name));
+        }
+
+        [Fact]
+        public void AFailingObjectRollsItsStepBackAndStopsTheRun()
+        {
+            string name = Server.NewDatabase("Fails");
+            Server.Scalar(name, "CREATE TABLE tools_verify_backup (ID int NULL)");
+            Assert.Equal(0, Update(name, out bool success));
+            Assert.False(success);
+            Assert.Equal(0, Convert.ToInt32(Server.Scalar(name, "SELECT COUNT(*) FROM sysobjects WHERE name = 'DatabaseVersion'")));
+        }
+
+        [Fact]
+        public void DatabaseValidForUpdateAcceptsNewAndOwnDatabasesOnly()
+        {
+            string name = Server.NewDatabase("Valid");
+            Assert.True(Engine.TestConnection(Server.ConnectionString(name)));
+            Assert.True(Engine.DatabaseValidForUpdate());
+            Server.Scalar(name, "CREATE TABLE RuntimePolicy (SoftwareVersion nvarchar(50) NULL)");
+            Assert.False(Engine.DatabaseValidForUpdate());
+            Server.Scalar(name, "INSERT INTO RuntimePolicy VALUES ('PROTOS')");
+            Assert.True(Engine.DatabaseValidForUpdate());
+            Server.Scalar(name, "UPDATE RuntimePolicy SET SoftwareVersion = 'Acolyte'");
+            Assert.False(Engine.DatabaseValidForUpdate());
+            Assert.Equal(-2, Update(name, out bool success));
+        }
+
+        [Fact]
+        public void D7_InstallCreatesAndUpdatesTheDatabaseUnattended()
+        {
+            string name = "Install" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DatabaseUpdater.exe") + "\" /install /S:" + Server.Name + " /D:" + name) { UseShellExecute = false };
+            using (Process process = Process.Start(start))
+            {
+                Assert.True(process.WaitForExit(120000), "the unattended install did not close");
+            }
+            Assert.Equal(77, Versions(name));
+        }
+    }
+}
