@@ -13,20 +13,29 @@ namespace DatabaseUpdater.Tests
         [Fact]
         public void D1_ArgumentsStoredInSettingsAreReadBackAndShown()
         {
+            string server = CustomSettings.Instance.ServerName, database = CustomSettings.Instance.DatabaseName;
             // As Program.Main does for /S:srvD1 /D:dbD1.
             CustomSettings.Instance.ServerName = "srvD1";
             CustomSettings.Instance.DatabaseName = "dbD1";
             CustomSettings.Instance.Save();
-
-            ApplicationSettingsManager reread = new ApplicationSettingsManager(settingsFolder, "ProtosSettings.xml");
-            Assert.Equal("srvD1", reread.GetSetting("ServerName"));
-            Assert.Equal("dbD1", reread.GetSetting("DatabaseName"));
-
-            using (MainForm form = new MainForm())
+            try
             {
-                Assert.Equal("dbD1", FormDriver.Get<Label>(form, "labelDatabase").Text);
-                Assert.Equal("srvD1", FormDriver.Get<Label>(form, "labelServer").Text);
-                Assert.Equal(CustomSettings.Instance.BackupPath, FormDriver.Get<Label>(form, "labelBackupPath").Text);
+                ApplicationSettingsManager reread = new ApplicationSettingsManager(settingsFolder, "ProtosSettings.xml");
+                Assert.Equal("srvD1", reread.GetSetting("ServerName"));
+                Assert.Equal("dbD1", reread.GetSetting("DatabaseName"));
+
+                using (MainForm form = new MainForm())
+                {
+                    Assert.Equal("dbD1", FormDriver.Get<Label>(form, "labelDatabase").Text);
+                    Assert.Equal("srvD1", FormDriver.Get<Label>(form, "labelServer").Text);
+                    Assert.Equal(CustomSettings.Instance.BackupPath, FormDriver.Get<Label>(form, "labelBackupPath").Text);
+                }
+            }
+            finally
+            {
+                CustomSettings.Instance.ServerName = server;
+                CustomSettings.Instance.DatabaseName = database;
+                CustomSettings.Instance.Save();
             }
         }
 
