@@ -79,9 +79,18 @@ namespace DatabaseUpdater.Tests
         {
             string name = "Install" + Guid.NewGuid().ToString("N").Substring(0, 8);
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DatabaseUpdater.exe") + "\" /install /S:" + Server.Name + " /D:" + name) { UseShellExecute = false };
-            using (Process process = Process.Start(start))
+            string settings = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Altevan\DatabaseUpdater\Settings\ProtosSettings.xml");
+            byte[] saved = System.IO.File.Exists(settings) ? System.IO.File.ReadAllBytes(settings) : null;
+            try
             {
-                Assert.True(process.WaitForExit(120000), "the unattended install did not close");
+                using (Process process = Process.Start(start))
+                {
+                    Assert.True(process.WaitForExit(120000), "the unattended install did not close");
+                }
+            }
+            finally
+            {
+                if (saved != null) System.IO.File.WriteAllBytes(settings, saved);
             }
             Assert.Equal(77, Versions(name));
         }
