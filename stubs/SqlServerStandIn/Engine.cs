@@ -343,7 +343,7 @@ namespace SqlServerStandIn
             {
                 TsqlError e = ex as TsqlError ?? Map((SqliteException)ex);
                 c.Tw.Message(true, e.Number, e.Class, e.Message, ServerName);
-                c.Tw.Done(c.InProc ? (byte)0xFF : (byte)0xFD, 0x03, 0);
+                Done(c, 0x03, 0);
                 c.Error = e.Number;
                 if (i <= start) i = StatementEnd(c.T, start);
                 if (e.Number == 208 || e.Number == 207 || e.Number == 102 || e.Number == 137) throw new BatchAbort();
@@ -517,6 +517,9 @@ namespace SqlServerStandIn
             }
             return parts;
         }
+
+        /// <summary>DONEINPROC inside a procedure, DONE in a batch.</summary>
+        static void Done(Ctx c, ushort status, long count) { c.Tw.Done(c.InProc ? (byte)0xFF : (byte)0xFD, status, count); }
 
         static TsqlError Undeclared(string name) { return new TsqlError(137, "Must declare the scalar variable \"" + name + "\".", 15); }
 
@@ -698,7 +701,7 @@ namespace SqlServerStandIn
                     : v is double ? "float" : v is byte[] ? "varbinary" : "nvarchar";
             }
             c.Tw.Result(names, types, rows);
-            c.Tw.Done(c.InProc ? (byte)0xFF : (byte)0xFD, 0x11, rows.Count);
+            Done(c, 0x11, rows.Count);
             c.RowCount = rows.Count;
         }
 
@@ -730,7 +733,7 @@ namespace SqlServerStandIn
             if (first.Is("DELETE") && second != null && !second.Is("FROM")) sql = "DELETE FROM " + sql.Substring(7);
             if (first.Is("TRUNCATE")) sql = "DELETE FROM " + Translate(c, from + 2, to, args);
             using (var cmd = Command(c, sql, args)) c.RowCount = cmd.ExecuteNonQuery();
-            c.Tw.Done(c.InProc ? (byte)0xFF : (byte)0xFD, 0x11, c.RowCount);
+            Done(c, 0x11, c.RowCount);
         }
     }
 }

@@ -278,31 +278,40 @@ namespace SqlServerStandIn
                     continue;
                 }
                 string column = T[a].Text;
-                int type = a + 1, rest = type + 1;
-                string decl = T[type].Text;
-                if (rest < e && T[rest].IsP("("))
-                {
-                    int tc = Close(T, rest);
-                    string inner = string.Join(",", T.GetRange(rest + 1, tc - rest - 1).Where(x => !x.IsP(",")).Select(x => x.Text));
-                    decl += "(" + inner + ")";
-                    rest = tc + 1;
-                }
-                string sqliteType = decl.ToLowerInvariant().Contains("(max)") ? T[type].Text : decl;
+                int rest = a + 1;
+                string decl = Declared(T, ref rest, e);
+                int primary = T.FindIndex(rest, e - rest, x => x.Is("PRIMARY"));
+                if (primary >= 0) Record(c, primary >= 2 && T[primary - 2].Is("CONSTRAINT") ? T[primary - 1].Text : "PK__" + table, "PK", table, column);
                 if (column == identity)
                 {
                     defs.Add("\"" + column + "\" INTEGER PRIMARY KEY AUTOINCREMENT");
                     Rows(c.S.Conn, "INSERT INTO __coltypes VALUES (@p0, @p1, @p2)", table, column, decl);
-                    int pk = T.FindIndex(rest, e - rest, x => x.Is("PRIMARY"));
-                    if (pk >= 0) Record(c, T[pk - 1].Kind == Kind.Word && !T[pk - 2].Is("CONSTRAINT") ? "PK__" + table : T[pk - 1].Text, "PK", table, column);
                     continue;
                 }
-                int primary = T.FindIndex(rest, e - rest, x => x.Is("PRIMARY"));
-                if (primary >= 0) Record(c, primary >= 2 && T[primary - 2].Is("CONSTRAINT") ? T[primary - 1].Text : "PK__" + table, "PK", table, column);
+                string sqliteType = decl.ToLowerInvariant().Contains("(max)") ? T[a + 1].Text : decl;
                 defs.Add("\"" + column + "\" " + sqliteType + " " + Translate(c, rest, e, args));
             }
             string sql = "CREATE TABLE \"" + table + "\" (" + string.Join(", ", defs) + ")";
             using (var cmd = Command(c, sql, args)) cmd.ExecuteNonQuery();
-            c.Tw.Done(c.InProc ? (byte)0xFF : (byte)0xFD, 0, 0);
+            Done(c, 0, 0);
+        }
+
+        /// <summary>A declared type at T[i] with its arguments, e.g. nvarchar(50) or decimal(18,2), moving i past it.</summary>
+        static string Declared(List<Token> T, ref int i, int end)
+        {
+            string decl = T[i++].Text;
+            if (i < end && T[i].IsP("("))
+            {
+                int close = Close(T, i);
+                decl += "(" + string.Join(",", T.GetRange(i + 1, close - i - 1).Where(x => !x.IsP(",")).Select(x => x.Text)) + ")";
+                i = close + 1;
+            }
+            return decl;
+        }
+
+        static bool ColumnExists(Ctx c, string table, string column)
+        {
+            return Rows(c.S.Conn, "SELECT 1 FROM pragma_table_info(@p0) WHERE name = @p1 COLLATE NOCASE", table, column).Count > 0;
         }
 
         void Alter(Ctx c, ref int i)
@@ -363,7 +372,7 @@ namespace SqlServerStandIn
                 string name = T[i].Text;
                 if (Rows(c.S.Conn, "DELETE FROM __objects WHERE name = @p0 AND tbl = @p1 RETURNING name", name, table).Count == 0)
                 {
-                    if (Rows(c.S.Conn, "SELECT 1 FROM pragma_table_info(@p0) WHERE name = @p1 COLLATE NOCASE", table, name).Count == 0)
+                    if (!ColumnExists(c, table, name))
                         throw new TsqlError(3728, "'" + name + "' is not a constraint.");
                     Exec(c.S.Conn, "ALTER TABLE \"" + table + "\" DROP COLUMN \"" + name + "\"");
                 }
@@ -371,14 +380,14 @@ namespace SqlServerStandIn
             else if (T[i].Is("ALTER") && T[i + 1].Is("COLUMN"))
             {
                 string column = T[i + 2].Text;
-                if (Rows(c.S.Conn, "SELECT 1 FROM pragma_table_info(@p0) WHERE name = @p1 COLLATE NOCASE", table, column).Count == 0)
+                if (!ColumnExists(c, table, column))
                     throw new TsqlError(4924, "ALTER TABLE ALTER COLUMN failed because column '" + column + "' does not exist in table '" + table + "'.");
-                string decl = T[i + 3].Text;
-                if (i + 4 < end && T[i + 4].IsP("(")) decl += "(" + string.Join(",", T.GetRange(i + 5, Close(T, i + 4) - i - 5).Where(x => !x.IsP(",")).Select(x => x.Text)) + ")";
+                int type = i + 3;
+                string decl = Declared(T, ref type, end);
                 Rows(c.S.Conn, "DELETE FROM __coltypes WHERE tbl = @p0 AND col = @p1", table, column);
                 Rows(c.S.Conn, "INSERT INTO __coltypes VALUES (@p0, @p1, @p2)", table, column, decl);
             }
-            c.Tw.Done(c.InProc ? (byte)0xFF : (byte)0xFD, 0, 0);
+            Done(c, 0, 0);
         }
 
         void Drop(Ctx c, ref int i)

@@ -139,14 +139,12 @@ namespace Synoptics.ImageObjects
             Bitmap bitmap = new Bitmap(image.SizeX, image.SizeY, PixelFormat.Format24bppRgb);
             BitmapData data = bitmap.LockBits(new Rectangle(0, 0, image.SizeX, image.SizeY), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
             byte[] row = new byte[data.Stride];
+            bool colour = image.SizeB >= 3;
             for (int y = 0; y < image.SizeY; y++)
             {
                 for (int x = 0; x < image.SizeX; x++)
-                {
-                    int b = image.SizeB >= 3 ? 3 : 1;
                     for (int c = 0; c < 3; c++)
-                        row[3 * x + 2 - c] = (byte)System.Math.Min(255, image[x, y, b == 3 ? c : 0] * 255 / range);
-                }
+                        row[3 * x + 2 - c] = (byte)System.Math.Min(255, image[x, y, colour ? c : 0] * 255 / range);
                 System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
             }
             bitmap.UnlockBits(data);

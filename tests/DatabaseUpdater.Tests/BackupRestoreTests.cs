@@ -40,7 +40,7 @@ namespace DatabaseUpdater.Tests
             FormDriver.Get<Label>(form, "labelDatabase").Text = name;
             FormDriver.Get<Label>(form, "labelServer").Text = Server.Name;
             FormDriver.Get<Label>(form, "labelBackupPath").Text = folder;
-            typeof(MainForm).GetField("databaseName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, name);
+            FormDriver.Set(form, "databaseName", name);
             return form;
         }
 
@@ -83,7 +83,7 @@ namespace DatabaseUpdater.Tests
         {
             using (MainForm form = FormOnNewDatabase(out string name, out string folder))
             {
-                typeof(MainForm).GetField("databaseName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, name + "Missing");
+                FormDriver.Set(form, "databaseName", name + "Missing");
                 Assert.False((bool)FormDriver.Call(form, "BackupDatabase"));
             }
         }

@@ -16,6 +16,11 @@ namespace DatabaseUpdater.Tests
             return (T)field.GetValue(owner);
         }
 
+        public static void Set(object owner, string name, object value)
+        {
+            owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(owner, value);
+        }
+
         public static object Call(object owner, string name, params object[] args)
         {
             MethodInfo method = owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic);

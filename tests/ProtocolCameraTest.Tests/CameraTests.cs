@@ -73,6 +73,14 @@ namespace ProtocolCameraTest.Tests
             }
         }
 
+        /// <summary>Moves the zoom slider to step, as a drag does.</summary>
+        void Scroll(int step)
+        {
+            TrackBar zoom = Get<TrackBar>("m_ZoomControl");
+            zoom.Value = step;
+            typeof(MainForm).GetMethod("m_ZoomControl_Scroll", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { zoom, EventArgs.Empty });
+        }
+
         [Fact]
         public void C1_LogStartsWithTheDateAndAssembliesThreeLevelsDeep()
         {
@@ -133,19 +141,15 @@ namespace ProtocolCameraTest.Tests
         public void C6_ZoomStepsScaleTheViewAroundItsCentre()
         {
             Connect();
-            TrackBar zoom = Get<TrackBar>("m_ZoomControl");
             float fit = Math.Min((float)Display.ClientRectangleWithinBorders.Width / 640, (float)Display.ClientRectangleWithinBorders.Height / 480);
-            zoom.Value = 2;
-            typeof(MainForm).GetMethod("m_ZoomControl_Scroll", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { zoom, EventArgs.Empty });
+            Scroll(2);
             Assert.Equal(DisplayModes.Scale, Display.DisplayMode);
             Assert.Equal(fit * 2 * Math.Sqrt(2), Display.Zoom, 3);
             Assert.Equal(Display.Zoom.ToString("#0.00"), Get<Label>("m_ZoomReadout").Text);
             float centreX = Display.DisplayOrigin.x + Display.Width / Display.Zoom / 2;
-            zoom.Value = 4;
-            typeof(MainForm).GetMethod("m_ZoomControl_Scroll", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { zoom, EventArgs.Empty });
+            Scroll(4);
             Assert.Equal(centreX, Display.DisplayOrigin.x + Display.Width / Display.Zoom / 2, 2);
-            zoom.Value = 0;
-            typeof(MainForm).GetMethod("m_ZoomControl_Scroll", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { zoom, EventArgs.Empty });
+            Scroll(0);
             Assert.Equal(DisplayModes.OneToOne, Display.DisplayMode);
             Assert.Equal("", Get<Label>("m_ZoomReadout").Text);
         }
