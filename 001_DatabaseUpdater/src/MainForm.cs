@@ -312,7 +312,9 @@ namespace DatabaseUpdater {
                 this.BeginInvoke( new EventHandler( WaitCursor ) );
                 updateEngine = UpdateEngine.Instance;
                 // Subscribes to the shared engine instance on each run so its progress and status
-                // events reach this form.
+                // events reach this form; an earlier run's subscription is removed first.
+                updateEngine.UpdateProgressEvent -= new UpdateProgressEventHandler( updateEngine_UpdateProgressEvent );
+                updateEngine.UpdateStatusEvent -= new UpdateProgressEventHandler( updateEngine_UpdateStatusEvent );
                 updateEngine.UpdateProgressEvent += new UpdateProgressEventHandler( updateEngine_UpdateProgressEvent );
                 updateEngine.UpdateStatusEvent += new UpdateProgressEventHandler( updateEngine_UpdateStatusEvent );
 
@@ -362,6 +364,8 @@ namespace DatabaseUpdater {
                 runningUpdates = true;
                 this.BeginInvoke( new EventHandler( WaitCursor ) );
                 updateEngine = UpdateEngine.Instance;
+                updateEngine.UpdateProgressEvent -= new UpdateProgressEventHandler( updateEngine_UpdateProgressEvent );
+                updateEngine.UpdateStatusEvent -= new UpdateProgressEventHandler( updateEngine_UpdateStatusEvent );
                 updateEngine.UpdateProgressEvent += new UpdateProgressEventHandler( updateEngine_UpdateProgressEvent );
                 updateEngine.UpdateStatusEvent += new UpdateProgressEventHandler( updateEngine_UpdateStatusEvent );
 
@@ -533,7 +537,8 @@ namespace DatabaseUpdater {
         #region Private Members
         /// <summary>
         /// Backs up the database named in settings or the dialog and then verifies the backup. It
-        /// returns false when opening the connection, the backup or the verification throws.
+        /// returns false when opening the connection, the backup or the verification throws, or when
+        /// the verification reports a failure.
         /// </summary>
         private bool BackupDatabase() {
             SqlConnection conn = new SqlConnection( ConnectionString );
@@ -571,6 +576,7 @@ namespace DatabaseUpdater {
                 // The server writes the file, but this existence check runs on this machine.
                 // Verification happens only when the file can be seen from here.
                 if ( File.Exists( backupName ) ) {
+                    conn.Close();
                     return VerifyBackup( backupName );
                 }
                 } catch ( Exception e ) {
@@ -688,7 +694,7 @@ namespace DatabaseUpdater {
         private bool VerifyBackup( string filename ) {
             SqlConnection conn = new SqlConnection( ConnectionString );
             try {
-                updateEngine_UpdateStatusEvent(this,new UpdateProgressEventArgs(0, "Backing up current Database" ));
+                updateEngine_UpdateStatusEvent(this,new UpdateProgressEventArgs(0, "Verifying backup of current Database" ));
                 SqlCommand cmd = new SqlCommand( "tools_verify_backup", conn );
                 cmd.CommandType = System.Data.CommandType.StoredProcedure;
                 cmd.Parameters.AddWithValue( "@Filename", filename );
@@ -704,12 +710,14 @@ namespace DatabaseUpdater {
 
                 conn.Open();
                 cmd.ExecuteNonQuery();
-                // A value of 0 from the procedure means RESTORE VERIFYONLY raised no error, and
-                // only then is the success message logged.
+                // A value of 0 from the procedure means RESTORE VERIFYONLY raised no error; only
+                // then is the success message logged and the backup taken as good.
                 int success = Convert.ToInt32( outputParameter.Value );
                 if ( success == 0 ) {
                     UpdateEngine.Instance.LogMessage( "A full backup copy of database [" +
                         labelDatabase.Text + "] has been successfully created and verified." );
+                } else {
+                    return false;
                 }
 
                 

@@ -61,14 +61,14 @@ namespace DatabaseUpdater
             Exception ex = e.ExceptionObject as Exception;
 
             // Throw objects that are not Exception are ignored. Otherwise the error is logged, the
-            // user is told, and the process ends with exit code 0.
+            // user is told, and the process ends with exit code 1.
             if (ex == null)
                 return;
 
             log.Fatal("Unhandled exception", ex);
             MessageBox.Show("There has been an unexpected error, please contact support at support@vendor.example");
             System.Windows.Forms.Application.Exit();
-            Environment.Exit(0);
+            Environment.Exit(1);
         }
 
     }

@@ -202,7 +202,7 @@ namespace DatabaseUpdater
             foreach (ServiceController s in services)
             {
                 if (s.ServiceName.IndexOf("MSSQL$") >= 0)
-                    names.Add(s.ServiceName.Substring(s.ServiceName.IndexOf("MSSQL$") + 1));
+                    names.Add(s.ServiceName.Substring(s.ServiceName.IndexOf("MSSQL$") + "MSSQL$".Length));
             }
             // The result is kept in sqlServerNames as well as returned, and it is an empty array
             // when no service matches.

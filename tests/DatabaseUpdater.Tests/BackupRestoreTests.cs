@@ -75,6 +75,10 @@ namespace DatabaseUpdater.Tests
                 Server.Scalar(name, "UPDATE Item SET Name = 'changed'");
                 Assert.False(RestoreDialog.RestoreDatabase(Server.Name, name, file));
                 Assert.Equal("changed", Server.Scalar(name, "SELECT Name FROM Item"));
+
+                File.Delete(file);
+                Server.Scalar(name, "ALTER PROCEDURE [dbo].[tools_verify_backup] @Filename varchar (500) AS RETURN 3241");
+                Assert.False((bool)FormDriver.Call(form, "BackupDatabase"));
             }
         }
 

@@ -16,6 +16,8 @@ namespace DatabaseUpdater.Tests
             string name = Server.NewDatabase("Objects");
             Server.Scalar(name, "CREATE TABLE Plate (ID int IDENTITY(1,1) NOT NULL, Code nvarchar(20) NULL, Amount int NULL, CONSTRAINT PK_Plate PRIMARY KEY (ID))");
             Server.Scalar(name, "CREATE TABLE Bare (Name nvarchar(10) NULL)");
+            Server.Scalar(name, "CREATE TABLE Well (WellID int NOT NULL, ID int NULL, CONSTRAINT PK_Well PRIMARY KEY (WellID))");
+            Server.Scalar(name, "CREATE TABLE Tray (Code nvarchar(10) NOT NULL, CONSTRAINT UQ_Tray UNIQUE (Code))");
             Server.Scalar(name, "CREATE VIEW PlateView AS SELECT ID FROM Plate");
             Server.Scalar(name, "ALTER TABLE Bare ADD CONSTRAINT FK_Bare_Plate FOREIGN KEY (Name) REFERENCES Plate (Code)");
             Server.Scalar(name, "CREATE PROCEDURE Plate_Get AS SELECT * FROM Plate");
@@ -54,6 +56,8 @@ namespace DatabaseUpdater.Tests
             Assert.False(new PrimaryKey(connection, "Plate", new[] { "Code" }).IsValid(transaction));
             Assert.True(new PrimaryKey(connection, "Bare", new[] { "Name" }).IsValid(transaction));
             Assert.True(new PrimaryKey(connection, "Missing", new[] { "ID" }).IsValid(transaction));
+            Assert.True(new PrimaryKey(connection, "Well", new[] { "ID" }).IsValid(transaction));
+            Assert.True(new PrimaryKey(connection, "Tray", new[] { "Code" }).IsValid(transaction));
         }
 
         [Fact]

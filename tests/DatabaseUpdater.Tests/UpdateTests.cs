@@ -60,6 +60,37 @@ namespace DatabaseUpdater.Tests
         }
 
         [Fact]
+        public void TheImagePathFixOf1026RelinksTheRowWhoseChecksumMatchesAndReportsItsFailure()
+        {
+            string name = Server.NewDatabase("Images");
+            Server.Scalar(name, "CREATE TABLE BatchImage (ID bigint NOT NULL, CheckSum bigint NOT NULL, Filename nvarchar(260) NULL)");
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "Old"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "New"));
+            string old = System.IO.Path.Combine(folder, "Old", "a.tif"), taken = System.IO.Path.Combine(folder, "New", "a.tif");
+            System.IO.File.WriteAllText(old, "old image");
+            System.IO.File.WriteAllText(taken, "other image");
+            Server.Scalar(name, "INSERT INTO BatchImage VALUES (1, " + Altevan.Bio.ProtoCOL.Security.Crc32.GetCheckSum(old) + ", '\\Batch\\a.tif')");
+            Server.Scalar(name, "INSERT INTO BatchImage VALUES (2, 12345, '\\Batch\\a.tif')");
+            using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(Server.ConnectionString(name)))
+            {
+                connection.Open();
+                VersionUpdates.Version_1026.Updater updater = new VersionUpdates.Version_1026.Updater { Connection = connection };
+                Assert.True((bool)FormDriver.Call(updater, "MoveFileAndUpdateDB", "BatchImage", "Batch", taken, old));
+            }
+            Assert.Equal("old image", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "New", "a.x.tif")));
+            Assert.Equal("\\Batch\\a.x.tif", Server.Scalar(name, "SELECT Filename FROM BatchImage WHERE ID = 1"));
+
+            Update(name, out bool success);
+            Server.Scalar(name, "DELETE FROM DatabaseVersion WHERE ID > 26");
+            Server.Scalar(name, "DROP TABLE RuntimePolicy");
+            Server.Scalar(name, "CREATE TABLE RuntimePolicy (SoftwareVersion nvarchar(50) NOT NULL) INSERT INTO RuntimePolicy VALUES ('Protos')");
+            Assert.Equal(26, Update(name, out success));
+            Assert.False(success);
+            Assert.Equal(27, Versions(name));
+        }
+
+        [Fact]
         public void DatabaseValidForUpdateAcceptsNewAndOwnDatabasesOnly()
         {
             string name = Server.NewDatabase("Valid");

@@ -43,15 +43,18 @@ namespace DatabaseUpdater.DatabaseObjects
 				command.Transaction = transaction;
 				SqlDataReader reader2	= command.ExecuteReader();
 				keyState = State.Create;                
-				// Only the first row of sp_helpindex is examined, and each column is matched by
-				// substring. With index_keys "Id, Name" and indices {"Id"}, every column is found
-				// and the key is left alone. With {"Code"}, the key is marked for update.
-				if (reader2.Read())
+				// Rows of sp_helpindex are read until the primary key's, and each column must be one
+				// of its comma-separated key columns. With index_keys "Id, Name" and indices {"Id"},
+				// every column is found and the key is left alone. With {"Code"} or {"I"}, the key is
+				// marked for update.
+				bool keyFound;
+				while ((keyFound = reader2.Read()) && reader2["index_description"].ToString().IndexOf("primary key") < 0) { }
+				if (keyFound)
 				{
-					string index_keys = reader2["index_keys"].ToString();
+					string[] index_keys = Array.ConvertAll(reader2["index_keys"].ToString().Split(','), key => key.Trim());
 					for (int i = 0; i < indices.Length; i++)
 					{
-						if (index_keys.IndexOf(indices[i]) < 0)
+						if (Array.IndexOf(index_keys, indices[i]) < 0)
 						{
 							keyState = State.Update;
 							keyName = reader2["index_name"].ToString();

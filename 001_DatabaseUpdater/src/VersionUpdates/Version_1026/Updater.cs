@@ -60,7 +60,8 @@ namespace DatabaseUpdater.VersionUpdates.Version_1026
 			catch (Exception ex)
 			{
 				UpdateEngine.Instance.LogMessage(ex.ToString());
-				transaction.Rollback();
+				// After the commit the transaction has no connection and nothing left to undo.
+				if (transaction.Connection != null) transaction.Rollback();
 
 				if
 					(onUpgradeProgress != null)
@@ -192,9 +193,8 @@ namespace DatabaseUpdater.VersionUpdates.Version_1026
             SqlCommand dataCommand = new SqlCommand(tableData, connection);
             dataCommand.Parameters.AddWithValue("@Filename", "\\" + plateOrBatch + "\\" + Path.GetFileName(filename));
             SqlDataReader dataReader = dataCommand.ExecuteReader();
-            while (dataReader.HasRows)
+            while (dataReader.Read())
             {
-                dataReader.Read();
                 long databaseCheckSum = (long)dataReader["CheckSum"];
                 long id = (long)dataReader["ID"];
                 if (Altevan.Bio.ProtoCOL.Security.Crc32.GetCheckSum(filename) == (uint)databaseCheckSum)
@@ -210,7 +210,11 @@ namespace DatabaseUpdater.VersionUpdates.Version_1026
                     {
                         File.Move(filename, Path.Combine(Path.GetDirectoryName(filetoCheck), newFileName));
                     }
-                    catch { }
+                    catch
+                    {
+                        dataReader.Close();
+                        throw;
+                    }
 
                     dataReader.Close();
 
@@ -221,7 +225,6 @@ namespace DatabaseUpdater.VersionUpdates.Version_1026
                     dataCommand.ExecuteNonQuery();
                     return true;
                 }
-                dataReader.NextResult();
             }
             if (!dataReader.IsClosed) dataReader.Close();
             return false;
