@@ -253,6 +253,12 @@ namespace DatabaseUpdater {
             // An unattended run may have closed the form already; a message box then would
             // swallow the message loop's quit and keep the process alive.
             if ( this.IsDisposed ) return;
+            // The close of AddSuccess or AddNoUpdateRequired is cancelled when it runs before the
+            // worker has cleared runningUpdates; it is made here instead, still without a message.
+            if ( Environment.GetCommandLineArgs().Length > 1 && ( updateProgress == UpdateProgress.SuccessfulCompletion || updateProgress == UpdateProgress.NoUpdateRequired ) ) {
+                Close();
+                return;
+            }
             MessageBox.Show( this.Text );
             Close();
         }

@@ -646,13 +646,13 @@ namespace SqlServerStandIn
         {
             List<object[]> rows = WithMaster(m => view == "sys_databases"
                 ? new List<object[]> { new object[] { "master" } }.Concat(Rows(m, "SELECT name FROM __databases")).ToList()
-                : Rows(m, "SELECT name, 'U' FROM __logins UNION ALL SELECT 'sa', 'S' UNION ALL SELECT 'sysadmin', 'R' UNION ALL SELECT 'public', 'R'"));
+                : Rows(m, "SELECT name, 'U', default_database FROM __logins UNION ALL SELECT 'sa', 'S', 'master' UNION ALL SELECT 'sysadmin', 'R', NULL UNION ALL SELECT 'public', 'R', NULL"));
             Exec(c.S.Conn, view == "sys_databases"
                 ? "CREATE TEMP TABLE IF NOT EXISTS sys_databases(name TEXT COLLATE NOCASE, database_id INTEGER); DELETE FROM sys_databases;"
-                : "CREATE TEMP TABLE IF NOT EXISTS sys_server_principals(name TEXT COLLATE NOCASE, principal_id INTEGER, type TEXT); DELETE FROM sys_server_principals;");
+                : "CREATE TEMP TABLE IF NOT EXISTS sys_server_principals(name TEXT COLLATE NOCASE, principal_id INTEGER, type TEXT, default_database_name TEXT); DELETE FROM sys_server_principals;");
             for (int n = 0; n < rows.Count; n++)
-                Rows(c.S.Conn, view == "sys_databases" ? "INSERT INTO sys_databases VALUES (@p0, @p1)" : "INSERT INTO sys_server_principals VALUES (@p0, @p1, @p2)",
-                    rows[n][0], n + 1, rows[n].Length > 1 ? rows[n][1] : null);
+                Rows(c.S.Conn, view == "sys_databases" ? "INSERT INTO sys_databases VALUES (@p0, @p1)" : "INSERT INTO sys_server_principals VALUES (@p0, @p1, @p2, @p3)",
+                    rows[n][0], n + 1, rows[n].Length > 1 ? rows[n][1] : null, rows[n].Length > 2 ? rows[n][2] : null);
         }
 
         SqliteCommand Command(Ctx c, string sql, Dictionary<string, object> args)

@@ -50,6 +50,23 @@ namespace DatabaseUpdater.Tests
         }
 
         [Fact]
+        public void StepsFrom1064SetTheDefaultDatabaseOfEachGroupLoginToMaster()
+        {
+            string name = Server.NewDatabase("Logins");
+            Update(name, out bool success);
+            foreach (string group in new[] { "Admins", "Advanced Users", "Users" })
+            {
+                string login = Environment.MachineName + "\\ProtoCOL " + group;
+                Server.Scalar("master", "IF NOT EXISTS (SELECT * FROM sys.server_principals WHERE name = '" + login + "') EXEC sp_grantlogin '" + login + "'");
+                Server.Scalar("master", "ALTER LOGIN [" + login + "] WITH DEFAULT_DATABASE = " + name);
+            }
+            Server.Scalar(name, "DELETE FROM DatabaseVersion WHERE ID > 64");
+            Assert.Equal(64, Update(name, out success));
+            Assert.True(success);
+            Assert.Equal(3, Convert.ToInt32(Server.Scalar("master", "SELECT COUNT(*) FROM sys.server_principals WHERE name LIKE '%\\ProtoCOL %' AND default_database_name = 'master'")));
+        }
+
+        [Fact]
         public void AFailingObjectRollsItsStepBackAndStopsTheRun()
         {
             string name = Server.NewDatabase("Fails");

@@ -314,8 +314,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1057
         {
             string queryText = @"BEGIN
                             DECLARE @loginName SYSNAME
+                            DECLARE @sql NVARCHAR(MAX)
                             SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Admins'
-                            ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                            SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                            EXEC (@sql)
                          END";
 
             Query query = new Query(connection);
@@ -335,8 +337,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1057
 
             queryText = @"BEGIN
                         DECLARE @loginName SYSNAME
+                        DECLARE @sql NVARCHAR(MAX)
                         SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
             try
             {
@@ -353,8 +357,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1057
 
             queryText = @"BEGIN
                         DECLARE @loginName SYSNAME
-                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        DECLARE @sql NVARCHAR(MAX)
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Users'
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
             try
             {

@@ -322,8 +322,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1059
             // with the installation
             string updateAdmins = @"BEGIN
                             DECLARE @loginName SYSNAME
+                            DECLARE @sql NVARCHAR(MAX)
                             SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Admins'
-                            ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                            SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                            EXEC (@sql)
                          END";
             Query updateQuery = new Query(connection);
             try
@@ -341,8 +343,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1059
 
             updateAdmins = @"BEGIN
                         DECLARE @loginName SYSNAME
+                        DECLARE @sql NVARCHAR(MAX)
                         SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
             try
             {
@@ -359,8 +363,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1059
 
             updateAdmins = @"BEGIN
                         DECLARE @loginName SYSNAME
-                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        DECLARE @sql NVARCHAR(MAX)
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Users'
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
             try
             {

@@ -319,8 +319,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1060
             //First update the builtin admins. In case they have removed sql users.
             String query = "BEGIN\r\n" +
                             @"                            DECLARE @loginName SYSNAME
+                            DECLARE @sql NVARCHAR(MAX)
                             SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Admins'
-                            ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                            SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                            EXEC (@sql)
                          END";
 
             Query q = new Query(connection);
@@ -340,8 +342,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1060
 
             query = "BEGIN\r\n" +
                         @"                        DECLARE @loginName SYSNAME
+                        DECLARE @sql NVARCHAR(MAX)
                         SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
 
             try
@@ -359,8 +363,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1060
 
             query = "BEGIN\r\n" +
                         @"                        DECLARE @loginName SYSNAME
-                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        DECLARE @sql NVARCHAR(MAX)
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Users'
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
 
             try

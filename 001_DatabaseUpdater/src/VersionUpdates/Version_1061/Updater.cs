@@ -225,8 +225,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1061
             //First update the builtin admins. In case they have removed sql users.
             String query = "BEGIN\r\n" +
                             @"                            DECLARE @loginName SYSNAME
+                            DECLARE @sql NVARCHAR(MAX)
                             SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Admins'
-                            ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                            SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                            EXEC (@sql)
                          END";
 
             Query q = new Query(connection);
@@ -246,8 +248,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1061
 
             query = "BEGIN\r\n" +
                         @"                        DECLARE @loginName SYSNAME
+                        DECLARE @sql NVARCHAR(MAX)
                         SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
 
             try
@@ -265,8 +269,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1061
 
             query = "BEGIN\r\n" +
                         @"                        DECLARE @loginName SYSNAME
-                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        DECLARE @sql NVARCHAR(MAX)
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Users'
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
 
             try

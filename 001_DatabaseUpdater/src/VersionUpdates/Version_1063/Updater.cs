@@ -254,7 +254,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1063
             query = @"BEGIN
                         DECLARE @loginName SYSNAME
                         DECLARE @sql NVARCHAR(MAX)
-                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Users'
                         SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
                         EXEC (@sql)
                     END";

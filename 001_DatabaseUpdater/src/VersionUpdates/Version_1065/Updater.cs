@@ -221,8 +221,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1065
            
             string temp = @"BEGIN
                             DECLARE @loginName SYSNAME
+                            DECLARE @sql NVARCHAR(MAX)
                             SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Admins'
-                            ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                            SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                            EXEC (@sql)
                          END";
 
             Query query = new Query(connection);
@@ -244,8 +246,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1065
 
             temp = @"BEGIN
                         DECLARE @loginName SYSNAME
+                        DECLARE @sql NVARCHAR(MAX)
                         SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
 
             try
@@ -265,8 +269,10 @@ namespace DatabaseUpdater.VersionUpdates.Version_1065
 
             temp = @"BEGIN
                         DECLARE @loginName SYSNAME
-                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Advanced Users'
-                        ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
+                        DECLARE @sql NVARCHAR(MAX)
+                        SET @loginName = CAST(SERVERPROPERTY('MachineName') AS SYSNAME) + '\ProtoCOL Users'
+                        SET @sql = N'ALTER LOGIN ' + QUOTENAME(@loginName) + N' WITH DEFAULT_DATABASE = master'
+                        EXEC (@sql)
                     END";
 
             try
