@@ -154,7 +154,7 @@ namespace DatabaseUpdater.Settings
                 // file first appears when Save runs.
                 if (File.Exists(fullFilePath))
                 {
-                    FileStream fs = new FileStream(fullFilePath, FileMode.Open);
+                    FileStream fs = new FileStream(fullFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     try
                     {
                         XmlSerializer xSer = new XmlSerializer(typeof(ApplicationSettings));
@@ -164,9 +164,8 @@ namespace DatabaseUpdater.Settings
                     catch (SerializationException ex)
                     {
                         LOG.Error(ex);
-                        // This rethrow lands in the outer empty catch, so a corrupt file yields an
-                        // empty table after being logged. Other errors, such as a locked file,
-                        // yield an empty table with no log entry.
+                        // This rethrow lands in the outer catch, so a corrupt file yields an empty
+                        // table. Other errors, such as a locked file, also yield an empty table.
                         throw;
                     }
                     finally
@@ -175,8 +174,9 @@ namespace DatabaseUpdater.Settings
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                LOG.Error("Could not read the settings file " + fullFilePath, ex);
             }
             return ret;
         }

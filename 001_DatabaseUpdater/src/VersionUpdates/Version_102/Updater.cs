@@ -60,7 +60,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_102
                 // Handles any exception from the try, including the one RunUpdates throws on a
                 // failed Execute. It logs, rolls back, raises the failure text and returns false.
                 UpdateEngine.Instance.LogMessage(ex.ToString());
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
                 if (this.progressHandler != null)
                 {
                     this.progressHandler(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + this.VersionTo + " HAS FAILED!"));

@@ -93,7 +93,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1044
                 UpdateEngine.Instance.LogMessage(excep.ToString());
 
                 //Rollback Transaction
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
 
                 //Notify
                 if (FUpgradeProgressEvent != null)

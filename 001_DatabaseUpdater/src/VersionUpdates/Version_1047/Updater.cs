@@ -103,7 +103,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1047
                 UpdateEngine.Instance.LogMessage(excep.ToString());
 
                 //Rollback Transaction
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
 
                 //Notify
                 if (FUpgradeProgressEvent != null)

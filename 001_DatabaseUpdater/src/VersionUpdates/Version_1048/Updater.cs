@@ -81,7 +81,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1048
             catch (Exception ex)
             {
                 UpdateEngine.Instance.LogMessage(ex.ToString());
-                t.Rollback();
+                if (t.Connection != null) t.Rollback();
                 if (this.upgradeProgressEvent != null)
                 {
                     this.upgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + this.VersionTo + " HAS FAILED!"));

@@ -54,7 +54,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1053
             {
                 UpdateEngine.Instance.LogMessage(exc.ToString());
 
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
 
                 if (_updateprogress != null)
                 {

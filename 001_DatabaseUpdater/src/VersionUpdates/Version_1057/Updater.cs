@@ -72,7 +72,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1057
             catch (Exception e)
             {
                 UpdateEngine.Instance.LogMessage(e.ToString());
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
 
                 if (UpgradeProgressEvent != null)
                     UpgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + VersionTo + " HAS FAILED!"));

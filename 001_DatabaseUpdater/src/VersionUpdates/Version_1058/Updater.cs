@@ -67,7 +67,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1058
                 UpdateEngine.Instance.LogMessage(e.ToString());
 
                 // Rollback in the event of a problem
-                updateTransaction.Rollback();
+                if (updateTransaction.Connection != null) updateTransaction.Rollback();
 
                 if (updateProgress != null)
                 {

@@ -94,7 +94,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1061
             catch (Exception ex)
             {
                 UpdateEngine.Instance.LogMessage(ex.ToString());
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
                 if (this.UpgradeProgressEventHandler != null)
                 {
                     this.UpgradeProgressEventHandler(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + VersionTo + " HAS FAILED!"));

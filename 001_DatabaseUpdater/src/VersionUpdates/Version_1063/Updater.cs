@@ -62,7 +62,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1063
             {               
                 UpdateEngine.Instance.LogMessage(error.ToString());
 
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
 
                 if (UpgradeProgressEvent != null)
                     UpgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + VersionTo + " HAS FAILED!"));

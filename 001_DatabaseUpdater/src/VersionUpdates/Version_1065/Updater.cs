@@ -67,7 +67,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1065
             {
                 UpdateEngine.Instance.LogMessage(e.ToString());
                 //If an error has occured, rollback transaction
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
                 if (UpgradeProgressEvent != null)
                 {
                     UpgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + VersionTo + " HAS FAILED!"));

@@ -80,7 +80,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1069
                 UpdateEngine.Instance.LogMessage(ex.ToString());
                 // If an exception was thrown, rollback the transaction, and let the user
                 // know that the upgrade failed.
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
                 if (upgradeProgress != null) { upgradeProgress(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + VersionTo + " HAS FAILED!")); }
                 return false;
             }

@@ -79,7 +79,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1070
             catch (System.Exception ex)
             {
                 UpdateEngine.Instance.LogMessage(ex.ToString());
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
 
                 if (UpgradeProgressEvent != null)
                     UpgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION "

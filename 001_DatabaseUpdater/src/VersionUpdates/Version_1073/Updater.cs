@@ -43,7 +43,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1073
             catch (Exception ex)
             {
                 UpdateEngine.Instance.LogMessage(ex.ToString());
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
                 if (UpgradeProgressEvent != null) UpgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + VersionTo + " HAS FAILED!"));
                 return false;
             }

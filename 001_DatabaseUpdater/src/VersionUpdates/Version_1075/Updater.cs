@@ -42,7 +42,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1075
             catch (System.Exception e)
             {
                 UpdateEngine.Instance.LogMessage(e.ToString());
-                transaction.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
                 if (pUpgradeProgressBarBackgroundWorker != null)
                     pUpgradeProgressBarBackgroundWorker(this, new UpdateProgressEventArgs(0,
                         "UPGRADE TO VERSION " + this.VersionTo + " HAS FAILED!"));
