@@ -66,14 +66,18 @@ namespace DatabaseUpdater.VersionUpdates.Version_1042
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader read = new BinaryReader(resourceStream);
-            byte[] xmlBinary = read.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader read = new BinaryReader(resourceStream))
+            {
+                byte[] xmlBinary = read.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand addDef = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            addDef.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
-            addDef.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
+                using (SqlCommand addDef = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    addDef.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
+                    addDef.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
             
-            addDef.ExecuteNonQuery();
+                    addDef.ExecuteNonQuery();
+                }
+            }
         }
 
         public bool DatabaseNeedsUpdating()

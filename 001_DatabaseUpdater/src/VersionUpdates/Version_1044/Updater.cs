@@ -135,14 +135,18 @@ namespace DatabaseUpdater.VersionUpdates.Version_1044
         /// </summary>
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader br = new BinaryReader(resourceStream);
-            var buffer = br.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader br = new BinaryReader(resourceStream))
+            {
+                var buffer = br.ReadBytes((int)resourceStream.Length);
 
-            // Passing the transaction is required, because SqlClient refuses commands on a
-            // connection that has a pending local transaction unless they are enlisted in it.
-            SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction);
-            command.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = buffer;
-            command.ExecuteNonQuery();
+                // Passing the transaction is required, because SqlClient refuses commands on a
+                // connection that has a pending local transaction unless they are enlisted in it.
+                using (SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction))
+                {
+                    command.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = buffer;
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>

@@ -89,15 +89,18 @@ namespace DatabaseUpdater.VersionUpdates.Version_1046
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, System.Data.SqlClient.SqlTransaction transaction)
         {
             // save the definition file
-            var bufferedStream = new BinaryReader(resourceStream);
+            using (var bufferedStream = new BinaryReader(resourceStream))
+            {
+                Byte[] b = bufferedStream.ReadBytes((int)resourceStream.Length);
 
-            Byte[] b = bufferedStream.ReadBytes((int)resourceStream.Length);
+                using (System.Data.SqlClient.SqlCommand cmdUpdateAgar = new System.Data.SqlClient.SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    cmdUpdateAgar.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = b;
+                    cmdUpdateAgar.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
 
-            System.Data.SqlClient.SqlCommand cmdUpdateAgar = new System.Data.SqlClient.SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            cmdUpdateAgar.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = b;
-            cmdUpdateAgar.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
-
-            cmdUpdateAgar.ExecuteNonQuery();
+                    cmdUpdateAgar.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>

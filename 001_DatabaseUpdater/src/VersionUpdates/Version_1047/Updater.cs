@@ -147,16 +147,20 @@ namespace DatabaseUpdater.VersionUpdates.Version_1047
         /// </summary>
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader br = new BinaryReader(resourceStream);
-            // The stream length is cast to int, so the whole resource must fit in a single byte
-            // array.
-            var buffer = br.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader br = new BinaryReader(resourceStream))
+            {
+                // The stream length is cast to int, so the whole resource must fit in a single byte
+                // array.
+                var buffer = br.ReadBytes((int)resourceStream.Length);
 
-            // The command carries the transaction because SqlClient rejects commands on a
-            // connection with a pending local transaction unless they are enlisted in it.
-            SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction);
-            command.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = buffer;
-            command.ExecuteNonQuery();
+                // The command carries the transaction because SqlClient rejects commands on a
+                // connection with a pending local transaction unless they are enlisted in it.
+                using (SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction))
+                {
+                    command.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = buffer;
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>

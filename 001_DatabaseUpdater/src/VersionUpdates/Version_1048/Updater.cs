@@ -109,16 +109,17 @@ namespace DatabaseUpdater.VersionUpdates.Version_1048
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader reader = new BinaryReader(resourceStream);
+            using (BinaryReader reader = new BinaryReader(resourceStream))
+            {
+                var xmlBinary = reader.ReadBytes((int)(resourceStream.Length));
 
-            var xmlBinary = reader.ReadBytes((int)(resourceStream.Length));
+                var command =
+                    new SqlCommand(
+                        "UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, this.connection, transaction);
 
-            var command =
-                new SqlCommand(
-                    "UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, this.connection, transaction);
-
-            command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
-            command.ExecuteNonQuery();
+                command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
+                command.ExecuteNonQuery();
+            }
         }
 
         public bool DatabaseNeedsUpdating()

@@ -84,12 +84,15 @@ namespace DatabaseUpdater.VersionUpdates.Version_1050
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader reader = new BinaryReader(resourceStream);
-            byte[] file = reader.ReadBytes((int)resourceStream.Length);
-            SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction);
-            command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = file;
-            command.ExecuteNonQuery();
-
+            using (BinaryReader reader = new BinaryReader(resourceStream))
+            {
+                byte[] file = reader.ReadBytes((int)resourceStream.Length);
+                using (SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction))
+                {
+                    command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = file;
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         public bool DatabaseNeedsUpdating()

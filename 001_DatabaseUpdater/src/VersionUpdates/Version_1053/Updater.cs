@@ -85,13 +85,17 @@ namespace DatabaseUpdater.VersionUpdates.Version_1053
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader binaryStream = new BinaryReader(resourceStream);
-            byte[] xmlBinary = binaryStream.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader binaryStream = new BinaryReader(resourceStream))
+            {
+                byte[] xmlBinary = binaryStream.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, this.connection, transaction);
-            command.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = xmlBinary;
+                using (SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, this.connection, transaction))
+                {
+                    command.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = xmlBinary;
 
-            command.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         public bool DatabaseNeedsUpdating()

@@ -83,15 +83,17 @@ namespace DatabaseUpdater.VersionUpdates.Version_1054
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader reader = new BinaryReader(resourceStream);
+            using (BinaryReader reader = new BinaryReader(resourceStream))
+            {
+                byte[] binaryData = reader.ReadBytes((int)resourceStream.Length);
 
-            byte[] binaryData = reader.ReadBytes((int)resourceStream.Length);
+                using (SqlCommand insertImageData = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction))
+                {
+                    insertImageData.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = binaryData;
 
-            SqlCommand insertImageData = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction);
-
-            insertImageData.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = binaryData;
-
-            insertImageData.ExecuteNonQuery();
+                    insertImageData.ExecuteNonQuery();
+                }
+            }
         }
 
         public bool DatabaseNeedsUpdating()

@@ -202,14 +202,18 @@ namespace DatabaseUpdater.VersionUpdates.Version_1057
         /// <param name="transaction">The transaction object.</param>
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader binaryReader = new BinaryReader(resourceStream);
-            byte[] bindata = binaryReader.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader binaryReader = new BinaryReader(resourceStream))
+            {
+                byte[] bindata = binaryReader.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand commandSaveXmlBinary = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            commandSaveXmlBinary.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = bindata;
-            commandSaveXmlBinary.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
+                using (SqlCommand commandSaveXmlBinary = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    commandSaveXmlBinary.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = bindata;
+                    commandSaveXmlBinary.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
 
-            commandSaveXmlBinary.ExecuteNonQuery();
+                    commandSaveXmlBinary.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>

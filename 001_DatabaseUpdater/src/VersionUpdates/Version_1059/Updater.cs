@@ -183,14 +183,18 @@ namespace DatabaseUpdater.VersionUpdates.Version_1059
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader reader = new BinaryReader(resourceStream);
-            Byte[] xmlBinary = reader.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader reader = new BinaryReader(resourceStream))
+            {
+                Byte[] xmlBinary = reader.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
-            command.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
+                using (SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
+                    command.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
 
-            command.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>

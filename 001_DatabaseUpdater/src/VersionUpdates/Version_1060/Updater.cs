@@ -229,13 +229,16 @@ namespace DatabaseUpdater.VersionUpdates.Version_1060
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader r = new BinaryReader(resourceStream);
-            byte[] fileBytes = r.ReadBytes((int)resourceStream.Length);
-            SqlCommand cmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", this.connection, transaction);
-
-            cmd.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = fileBytes;
-            cmd.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
-            cmd.ExecuteNonQuery();
+            using (BinaryReader r = new BinaryReader(resourceStream))
+            {
+                byte[] fileBytes = r.ReadBytes((int)resourceStream.Length);
+                using (SqlCommand cmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", this.connection, transaction))
+                {
+                    cmd.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = fileBytes;
+                    cmd.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
+                    cmd.ExecuteNonQuery();
+                }
+            }
         }
 
         public bool DatabaseNeedsUpdating()

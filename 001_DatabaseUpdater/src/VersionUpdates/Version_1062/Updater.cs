@@ -104,12 +104,16 @@ namespace DatabaseUpdater.VersionUpdates.Version_1062
         /// <param name="transaction"></param>
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader binaryData = new BinaryReader(resourceStream);
-            byte[] rBinary = binaryData.ReadBytes((int)resourceStream.Length);
-            SqlCommand cmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            cmd.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = rBinary;
-            cmd.Parameters.Add("@agarID", SqlDbType.Int).Value = agarID;
-            cmd.ExecuteNonQuery();
+            using (BinaryReader binaryData = new BinaryReader(resourceStream))
+            {
+                byte[] rBinary = binaryData.ReadBytes((int)resourceStream.Length);
+                using (SqlCommand cmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    cmd.Parameters.Add("@xmlBinary", SqlDbType.VarBinary).Value = rBinary;
+                    cmd.Parameters.Add("@agarID", SqlDbType.Int).Value = agarID;
+                    cmd.ExecuteNonQuery();
+                }
+            }
         }		
 
         /// <summary>

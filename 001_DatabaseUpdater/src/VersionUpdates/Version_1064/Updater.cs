@@ -113,15 +113,18 @@ namespace DatabaseUpdater.VersionUpdates.Version_1064
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
             //Make a binary reader with our resource
-            BinaryReader br = new BinaryReader(resourceStream);
-            //Get all the XML as a byte array;
-            Byte[] definition = br.ReadBytes((int)resourceStream.Length);
-            //Update the table
-            SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-
-            command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = definition;
-            command.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
-            command.ExecuteNonQuery();
+            using (BinaryReader br = new BinaryReader(resourceStream))
+            {
+                //Get all the XML as a byte array;
+                Byte[] definition = br.ReadBytes((int)resourceStream.Length);
+                //Update the table
+                using (SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = definition;
+                    command.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>

@@ -73,12 +73,16 @@ namespace DatabaseUpdater.VersionUpdates.Version_1066
 
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader rdr = new BinaryReader(resourceStream);
-            byte[] bytes = rdr.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader rdr = new BinaryReader(resourceStream))
+            {
+                byte[] bytes = rdr.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand mstrCmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction);
-            mstrCmd.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = bytes;
-            mstrCmd.ExecuteNonQuery();
+                using (SqlCommand mstrCmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = " + agarID, connection, transaction))
+                {
+                    mstrCmd.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = bytes;
+                    mstrCmd.ExecuteNonQuery();
+                }
+            }
         }
 
         public bool DatabaseNeedsUpdating()

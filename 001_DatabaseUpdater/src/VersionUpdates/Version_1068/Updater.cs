@@ -104,13 +104,17 @@ namespace DatabaseUpdater.VersionUpdates.Version_1068
         }
         private void AddChromogenicDefinition(System.IO.Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader reader = new BinaryReader(resourceStream);
-            byte[] xmlBinary = reader.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader reader = new BinaryReader(resourceStream))
+            {
+                byte[] xmlBinary = reader.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
-            command.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
-            command.ExecuteNonQuery();
+                using (SqlCommand command = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    command.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
+                    command.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
+                    command.ExecuteNonQuery();
+                }
+            }
         }
 
         public bool DatabaseNeedsUpdating()

@@ -126,14 +126,17 @@ namespace DatabaseUpdater.VersionUpdates.Version_1070
         private void AddChromogenicDefinition(Stream resourceStream, int AgarID, SqlTransaction transaction)
         {
             // Read all the data from the inBinary Stream
-            BinaryReader sourceReader = new BinaryReader(resourceStream);
-            byte[] dataBinary = sourceReader.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader sourceReader = new BinaryReader(resourceStream))
+            {
+                byte[] dataBinary = sourceReader.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand cmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            cmd.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = dataBinary;
-            cmd.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = AgarID;
-            cmd.ExecuteNonQuery();
-
+                using (SqlCommand cmd = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    cmd.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = dataBinary;
+                    cmd.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = AgarID;
+                    cmd.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>   Query if 'transaction' is database needs updating. </summary>

@@ -73,13 +73,17 @@ namespace DatabaseUpdater.VersionUpdates.Version_1072
         }
         private void AddChromogenicDefinition(Stream resourceStream, int agarID, SqlTransaction transaction)
         {
-            BinaryReader br = new BinaryReader(resourceStream);
-            byte[] xmlBinary = br.ReadBytes((int)resourceStream.Length);
+            using (BinaryReader br = new BinaryReader(resourceStream))
+            {
+                byte[] xmlBinary = br.ReadBytes((int)resourceStream.Length);
 
-            SqlCommand insertCommand = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction);
-            insertCommand.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
-            insertCommand.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
-            insertCommand.ExecuteNonQuery();
+                using (SqlCommand insertCommand = new SqlCommand("UPDATE Agar SET AgarColourDefinition = @xmlBinary WHERE ID = @agarID", connection, transaction))
+                {
+                    insertCommand.Parameters.Add("@xmlBinary", System.Data.SqlDbType.VarBinary).Value = xmlBinary;
+                    insertCommand.Parameters.Add("@agarID", System.Data.SqlDbType.Int).Value = agarID;
+                    insertCommand.ExecuteNonQuery();
+                }
+            }
         }
 
         /// <summary>
