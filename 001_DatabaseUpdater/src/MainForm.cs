@@ -247,7 +247,8 @@ namespace DatabaseUpdater {
 
         /// <summary>
         /// Shows the last title text as a message box and then closes the application, so each
-        /// finished run ends the program.
+        /// finished run ends the program; a run started with arguments that succeeded or needed
+        /// nothing closes without the message.
         /// </summary>
         private void UpdateComplete( object sender, EventArgs e ) {
             // An unattended run may have closed the form already; a message box then would
