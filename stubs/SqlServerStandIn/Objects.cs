@@ -337,10 +337,11 @@ namespace SqlServerStandIn
                 case "LOGIN":
                     if (!LoginExists(T[i].Text)) throw new TsqlError(15151, "Cannot alter the login '" + T[i].Text + "', because it does not exist or you do not have permission.");
                     for (int k = i + 1; k + 2 < end; k++)
-                    {
-                        string login = T[i].Text, database = T[k + 2].Text;
-                        if (T[k].Is("DEFAULT_DATABASE")) WithMaster(m => Rows(m, "UPDATE __logins SET default_database = @p1 WHERE name = @p0", login, database));
-                    }
+                        if (T[k].Is("DEFAULT_DATABASE"))
+                        {
+                            string login = T[i].Text, database = T[k + 2].Text;
+                            WithMaster(m => Rows(m, "UPDATE __logins SET default_database = @p1 WHERE name = @p0", login, database));
+                        }
                     i = end;
                     return;
                 case "TABLE":

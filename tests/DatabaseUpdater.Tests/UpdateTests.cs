@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace DatabaseUpdater.Tests
@@ -81,12 +82,12 @@ namespace DatabaseUpdater.Tests
         {
             string name = Server.NewDatabase("Images");
             Server.Scalar(name, "CREATE TABLE BatchImage (ID bigint NOT NULL, CheckSum bigint NOT NULL, Filename nvarchar(260) NULL)");
-            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "Old"));
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "New"));
-            string old = System.IO.Path.Combine(folder, "Old", "a.tif"), taken = System.IO.Path.Combine(folder, "New", "a.tif");
-            System.IO.File.WriteAllText(old, "old image");
-            System.IO.File.WriteAllText(taken, "other image");
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "Old"));
+            Directory.CreateDirectory(Path.Combine(folder, "New"));
+            string old = Path.Combine(folder, "Old", "a.tif"), taken = Path.Combine(folder, "New", "a.tif");
+            File.WriteAllText(old, "old image");
+            File.WriteAllText(taken, "other image");
             Server.Scalar(name, "INSERT INTO BatchImage VALUES (1, " + Altevan.Bio.ProtoCOL.Security.Crc32.GetCheckSum(old) + ", '\\Batch\\a.tif')");
             Server.Scalar(name, "INSERT INTO BatchImage VALUES (2, 12345, '\\Batch\\a.tif')");
             using (System.Data.SqlClient.SqlConnection connection = new System.Data.SqlClient.SqlConnection(Server.ConnectionString(name)))
@@ -95,7 +96,7 @@ namespace DatabaseUpdater.Tests
                 VersionUpdates.Version_1026.Updater updater = new VersionUpdates.Version_1026.Updater { Connection = connection };
                 Assert.True((bool)FormDriver.Call(updater, "MoveFileAndUpdateDB", "BatchImage", "Batch", taken, old));
             }
-            Assert.Equal("old image", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "New", "a.x.tif")));
+            Assert.Equal("old image", File.ReadAllText(Path.Combine(folder, "New", "a.x.tif")));
             Assert.Equal("\\Batch\\a.x.tif", Server.Scalar(name, "SELECT Filename FROM BatchImage WHERE ID = 1"));
 
             Update(name, out bool success);
@@ -126,9 +127,9 @@ namespace DatabaseUpdater.Tests
         public void D7_InstallCreatesAndUpdatesTheDatabaseUnattended()
         {
             string name = "Install" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DatabaseUpdater.exe") + "\" /install /S:" + Server.Name + " /D:" + name) { UseShellExecute = false };
-            string settings = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Altevan\DatabaseUpdater\Settings\ProtosSettings.xml");
-            byte[] saved = System.IO.File.Exists(settings) ? System.IO.File.ReadAllBytes(settings) : null;
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DatabaseUpdater.exe") + "\" /install /S:" + Server.Name + " /D:" + name) { UseShellExecute = false };
+            string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Altevan\DatabaseUpdater\Settings\ProtosSettings.xml");
+            byte[] saved = File.Exists(settings) ? File.ReadAllBytes(settings) : null;
             try
             {
                 using (Process process = Process.Start(start))
@@ -138,7 +139,7 @@ namespace DatabaseUpdater.Tests
             }
             finally
             {
-                if (saved != null) System.IO.File.WriteAllBytes(settings, saved);
+                if (saved != null) File.WriteAllBytes(settings, saved);
             }
             Assert.Equal(77, Versions(name));
         }
