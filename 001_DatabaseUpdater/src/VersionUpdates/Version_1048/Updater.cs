@@ -60,8 +60,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1048
 
         public bool ExecuteUpdate()
         {
-            SqlTransaction t = this.connection.BeginTransaction("UPDATING_TO_VERSION_" + this.VersionTo);
-            bool result;
+            SqlTransaction transaction = this.connection.BeginTransaction("UPDATING_TO_VERSION_" + this.VersionTo);
             try
             {
                 if (this.upgradeProgressEvent != null)
@@ -69,9 +68,9 @@ namespace DatabaseUpdater.VersionUpdates.Version_1048
                     this.upgradeProgressEvent(this, new UpdateProgressEventArgs(0, "Adding new objects"));
                 }
                 IDatabaseObject[] updates = UpdateEngine.ReadDatabaseUpdates("DatabaseUpdater.VersionUpdates.Version_1048.Scripts.xml", this.connection);
-                this.RunUpdates(updates, t);
-                this.AddChromogenicDefinitions(t);
-                t.Commit();
+                this.RunUpdates(updates, transaction);
+                this.AddChromogenicDefinitions(transaction);
+                transaction.Commit();
                 if (this.upgradeProgressEvent != null)
                 {
                     this.upgradeProgressEvent(this, new UpdateProgressEventArgs(0, "Update to version " + this.VersionTo + " is complete."));                    
@@ -81,28 +80,26 @@ namespace DatabaseUpdater.VersionUpdates.Version_1048
             catch (Exception ex)
             {
                 UpdateEngine.Instance.LogMessage(ex.ToString());
-                if (t.Connection != null) t.Rollback();
+                if (transaction.Connection != null) transaction.Rollback();
                 if (this.upgradeProgressEvent != null)
                 {
                     this.upgradeProgressEvent(this, new UpdateProgressEventArgs(0, "UPGRADE TO VERSION " + this.VersionTo + " HAS FAILED!"));
                 }
-                result = false;
-                return result;
+                return false;
             }
-            result = true;
-            return result;
+            return true;
         }
 
         private void AddChromogenicDefinitions(SqlTransaction transaction)
         {
             string[] manifestResourceNames = Assembly.GetExecutingAssembly().GetManifestResourceNames();
-            foreach (string str in manifestResourceNames)
+            foreach (string resource in manifestResourceNames)
             {
-                if (str.Contains(typeof(Updater).Namespace + "." + FOLDERLOCATION))
+                if (resource.Contains(typeof(Updater).Namespace + "." + FOLDERLOCATION))
                 {
-                    int startIndex = str.IndexOf(FOLDERLOCATION) + FOLDERLOCATION.Length;
-                    int agarID = int.Parse(str.Substring(startIndex, str.IndexOf("_", startIndex) - startIndex));
-                    AddChromogenicDefinition(Assembly.GetExecutingAssembly().GetManifestResourceStream(str), agarID, transaction);
+                    int startIndex = resource.IndexOf(FOLDERLOCATION) + FOLDERLOCATION.Length;
+                    int agarID = int.Parse(resource.Substring(startIndex, resource.IndexOf("_", startIndex) - startIndex));
+                    AddChromogenicDefinition(Assembly.GetExecutingAssembly().GetManifestResourceStream(resource), agarID, transaction);
                 }
             }
         }
@@ -126,7 +123,6 @@ namespace DatabaseUpdater.VersionUpdates.Version_1048
         {
             bool result = false;
             SqlCommand command = new SqlCommand("SELECT * FROM DatabaseVersion WHERE Version='" + this.VersionTo + "'", this.connection);
-            bool result2;
             try
             {
                 SqlDataReader reader = command.ExecuteReader();
@@ -135,85 +131,49 @@ namespace DatabaseUpdater.VersionUpdates.Version_1048
                     result = true;
                 }
                 reader.Close();
-                result2 = result;
+                return result;
             }
             catch (SqlException)
             {
                 UpdateEngine.Instance.LogMessage("The " + this.VersionTo + " update does not exist. Updates will be applied.");
-                result2 = true;
+                return true;
             }
-            return result2;
         }
 
         private void RunUpdates(IDatabaseObject[] dbObjects, SqlTransaction transaction)
         {
             int i = 1;
-            IDatabaseObject[] array = dbObjects;
-            for (int j = 0; j < array.Length; j++)
+            foreach (IDatabaseObject dbObject in dbObjects)
             {
-                IDatabaseObject dbObject = array[j];
                 if (this.upgradeProgressEvent != null)
                 {
-                    this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
-					{
-						"Validating Update ", 
-						i, 
-						" of ", 
-						dbObjects.Length
-					})));
+                    this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, "Validating Update " + i + " of " + dbObjects.Length));
                 }
                 if (dbObject.IsValid(transaction))
                 {
                     if (this.upgradeProgressEvent != null)
                     {
-                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
-						{
-							"Executing Update ", 
-							i, 
-							" of ", 
-							dbObjects.Length
-						})));
+                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, "Executing Update " + i + " of " + dbObjects.Length));
                     }
                     bool result = dbObject.Execute(transaction);
                     if (!result)
                     {
                         if (this.upgradeProgressEvent != null)
                         {
-                            this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
-							{
-								"Update ", 
-								i, 
-								" of ", 
-								dbObjects.Length, 
-								" failed"
-							})));
+                            this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, "Update " + i + " of " + dbObjects.Length + " failed"));
                         }
                         throw new Exception("Database update has failed");
                     }
                     if (this.upgradeProgressEvent != null)
                     {
-                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
-						{
-							"Update ", 
-							i, 
-							" of ", 
-							dbObjects.Length, 
-							" completed"
-						})));
+                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, "Update " + i + " of " + dbObjects.Length + " completed"));
                     }
                 }
                 else
                 {
                     if (this.upgradeProgressEvent != null)
                     {
-                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, string.Concat(new object[]
-						{
-							"Update ", 
-							i, 
-							" of ", 
-							dbObjects.Length, 
-							" is not required"
-						})));
+                        this.upgradeProgressEvent(this, new UpdateProgressEventArgs(i * 100 / dbObjects.Length, "Update " + i + " of " + dbObjects.Length + " is not required"));
                     }
                 }
                 i++;
