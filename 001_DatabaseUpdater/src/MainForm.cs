@@ -648,8 +648,7 @@ namespace DatabaseUpdater {
             // Removal happens after the walk because changing a Controls collection while
             // enumerating it throws. Each removed control is disposed to release its window
             // handle.
-            foreach ( Control obj in listForDelete ) {
-                Control itemToRemove = obj;
+            foreach ( Control itemToRemove in listForDelete ) {
                 control.Controls.Remove( itemToRemove );
                 itemToRemove.Dispose();
             }
@@ -691,7 +690,7 @@ namespace DatabaseUpdater {
             } catch ( Exception e ) {
                 // A failure here is logged and not passed on, so the update run goes on to the
                 // backup with whatever procedure the database already has.
-                log.Error( "Error updating Verify procedure " + e.Message.ToString() );
+                log.Error( "Error updating Verify procedure " + e.Message );
                 }
             finally {
                 conn.Close();

@@ -248,7 +248,7 @@ namespace DatabaseUpdater
                 {
                     XmlElement update = (XmlElement)updates[i];
                     XmlAttribute updateType = update.Attributes["type"];
-                    string type = updateType.Value.ToString();
+                    string type = updateType.Value;
                     // Type names are compared case-sensitively, and an update of any other type
                     // leaves its slot null in the returned array.
                     if (type == "Table")
@@ -258,16 +258,16 @@ namespace DatabaseUpdater
                         // Each branch reads the first matching child element; a missing name or
                         // query element gives a null node, and reading its InnerText throws a
                         // NullReferenceException.
-                        Table table = new Table(connection, names[0].InnerText.ToString());
-                        table.SetQuery(queries[0].InnerText.ToString());
+                        Table table = new Table(connection, names[0].InnerText);
+                        table.SetQuery(queries[0].InnerText);
                         databaseUpdates[i] = table;
                     }
                     else if (type == "View")
                     {
                         XmlNodeList names = update.GetElementsByTagName("name");
                         XmlNodeList queries = update.GetElementsByTagName("query");
-                        View view = new View(connection, names[0].InnerText.ToString());
-                        view.SetQuery(queries[0].InnerText.ToString());
+                        View view = new View(connection, names[0].InnerText);
+                        view.SetQuery(queries[0].InnerText);
                         databaseUpdates[i] = view;
                     }
                     else if (type == "PrimaryKey")
@@ -282,7 +282,7 @@ namespace DatabaseUpdater
                         for (int j = 0; j < ind.Length; j++)
                         {
                             XmlElement indexElement = (XmlElement)indices[j];
-                            ind[j] = indexElement.InnerText.ToString();
+                            ind[j] = indexElement.InnerText;
                         }
                         PrimaryKey primaryKey = new PrimaryKey(connection, names[0].InnerText, ind);
                         primaryKey.SetQuery(queries[0].InnerText);
@@ -292,16 +292,16 @@ namespace DatabaseUpdater
                     {
                         XmlNodeList names = update.GetElementsByTagName("name");
                         XmlNodeList queries = update.GetElementsByTagName("query");
-                        ForeignKey foreignKey = new ForeignKey(connection, names[0].InnerText.ToString());
-                        foreignKey.SetQuery(queries[0].InnerText.ToString());
+                        ForeignKey foreignKey = new ForeignKey(connection, names[0].InnerText);
+                        foreignKey.SetQuery(queries[0].InnerText);
                         databaseUpdates[i] = foreignKey;
                     }
                     else if (type == "StoredProcedure")
                     {
                         XmlNodeList names = update.GetElementsByTagName("name");
                         XmlNodeList queries = update.GetElementsByTagName("query");
-                        StoredProcedure storedProcedure = new StoredProcedure(connection, names[0].InnerText.ToString());
-                        storedProcedure.SetQuery(queries[0].InnerText.ToString());
+                        StoredProcedure storedProcedure = new StoredProcedure(connection, names[0].InnerText);
+                        storedProcedure.SetQuery(queries[0].InnerText);
                         databaseUpdates[i] = storedProcedure;
                     }
                     else if (type == "Column")
@@ -311,11 +311,11 @@ namespace DatabaseUpdater
                         XmlNodeList queries = update.GetElementsByTagName("query");
                         XmlNodeList dataType = update.GetElementsByTagName("dataType");
                         XmlNodeList precision = update.GetElementsByTagName("precision");
-                        XmlNodeList updateType_ = update.GetElementsByTagName("updateType");
+                        XmlNodeList columnUpdateType = update.GetElementsByTagName("updateType");
                         // updateType must be an integer in text form; otherwise Convert.ToInt32
                         // throws a FormatException.
-                        Column column = new Column(connection, columnName[0].InnerText, tableName[0].InnerText, precision[0].InnerText, dataType[0].InnerText, Convert.ToInt32(updateType_[0].InnerText));
-                        column.SetQuery(queries[0].InnerText.ToString());
+                        Column column = new Column(connection, columnName[0].InnerText, tableName[0].InnerText, precision[0].InnerText, dataType[0].InnerText, Convert.ToInt32(columnUpdateType[0].InnerText));
+                        column.SetQuery(queries[0].InnerText);
                         databaseUpdates[i] = column;
                     }
                     else if (type == "Grant")
@@ -352,18 +352,18 @@ namespace DatabaseUpdater
                             }
                         }
 
-                        Query query1 = new Query(connection);
+                        Query versionQuery = new Query(connection);
                         if (index != -1)
                         {
-                            query1.SetQuery(queries[index].InnerText);
+                            versionQuery.SetQuery(queries[index].InnerText);
                         }
                         else
                         {
                             // When no query exists for this version, SELECT 1 fills the slot with
                             // a statement that changes no data.
-                            query1.SetQuery("SELECT 1");
+                            versionQuery.SetQuery("SELECT 1");
                         }
-                        databaseUpdates[i] = query1;
+                        databaseUpdates[i] = versionQuery;
                     }
                     // Progress goes to the console rather than to log4net.
                     Console.Write("Update " + i + " ok");
@@ -447,8 +447,7 @@ namespace DatabaseUpdater
         {
             bool databaseValidForUpdate = false;
             string proposedName = string.Empty;
-            string requiredName = string.Empty;
-            requiredName = "Protos";
+            string requiredName = "Protos";
             // The shared connection is opened here and closed again before returning, so it must
             // be closed on entry. The first row's SoftwareVersion must equal a fixed name,
             // ignoring case.
@@ -467,7 +466,7 @@ namespace DatabaseUpdater
                 }
                 reader.Close();
             }
-            catch (SqlException sex)
+            catch (SqlException)
             {
                 // A failing query, such as one against a missing table, counts as valid, so an
                 // empty or very old database can still be updated. An empty table leaves the

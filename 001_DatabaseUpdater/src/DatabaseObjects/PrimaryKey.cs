@@ -28,10 +28,10 @@ namespace DatabaseUpdater.DatabaseObjects
 
 		public bool IsValid(SqlTransaction transaction)
 		{
-			SqlCommand command1 = new SqlCommand("select * from dbo.sysobjects where id = object_id(@objectName)", connection);
-			command1.Parameters.AddWithValue("@objectName", "[dbo].[" + tableName + "]");
-			command1.Transaction = transaction;
-			SqlDataReader reader = command1.ExecuteReader();
+			SqlCommand tableCommand = new SqlCommand("select * from dbo.sysobjects where id = object_id(@objectName)", connection);
+			tableCommand.Parameters.AddWithValue("@objectName", "[dbo].[" + tableName + "]");
+			tableCommand.Transaction = transaction;
+			SqlDataReader reader = tableCommand.ExecuteReader();
 			// A missing table returns true at once without touching keyState. Execute then runs
 			// the create statement with whatever state was set before, which is Create initially.
 			bool tableExists = reader.Read();
@@ -41,34 +41,34 @@ namespace DatabaseUpdater.DatabaseObjects
 				SqlCommand command = new SqlCommand("EXEC sp_helpindex @objectName", connection);
 				command.Parameters.AddWithValue("@objectName", tableName);
 				command.Transaction = transaction;
-				SqlDataReader reader2	= command.ExecuteReader();
+				SqlDataReader indexReader	= command.ExecuteReader();
 				keyState = State.Create;                
 				// Rows of sp_helpindex are read until the primary key's, and each column must be one
 				// of its comma-separated key columns. With index_keys "Id, Name" and indices {"Id"},
 				// every column is found and the key is left alone. With {"Code"} or {"I"}, the key is
 				// marked for update.
 				bool keyFound;
-				while ((keyFound = reader2.Read()) && reader2["index_description"].ToString().IndexOf("primary key") < 0) { }
+				while ((keyFound = indexReader.Read()) && indexReader["index_description"].ToString().IndexOf("primary key") < 0) { }
 				if (keyFound)
 				{
-					string[] index_keys = Array.ConvertAll(reader2["index_keys"].ToString().Split(','), key => key.Trim());
+					string[] keyColumns = Array.ConvertAll(indexReader["index_keys"].ToString().Split(','), key => key.Trim());
 					for (int i = 0; i < indices.Length; i++)
 					{
-						if (Array.IndexOf(index_keys, indices[i]) < 0)
+						if (Array.IndexOf(keyColumns, indices[i]) < 0)
 						{
 							keyState = State.Update;
-							keyName = reader2["index_name"].ToString();
-							reader2.Close();
+							keyName = indexReader["index_name"].ToString();
+							indexReader.Close();
 							return true;
 						}
 					}
-					reader2.Close();
+					indexReader.Close();
 					keyState = State.Leave;
 					return false;
 				}
 				else
 				{
-					reader2.Close();
+					indexReader.Close();
 					keyState = State.Create;
 					return true;
 				}

@@ -26,29 +26,29 @@ namespace DatabaseUpdater.DatabaseObjects
 		public bool IsValid(SqlTransaction transaction)
 		{
 			string select = "SELECT * FROM sysobjects WHERE name = @name";
-			SqlCommand command1 = new SqlCommand(select, connection);
-			command1.Parameters.AddWithValue("@name", name ?? string.Empty);
-			command1.Transaction = transaction;
-			SqlDataReader reader = command1.ExecuteReader();
+			SqlCommand selectCommand = new SqlCommand(select, connection);
+			selectCommand.Parameters.AddWithValue("@name", name ?? string.Empty);
+			selectCommand.Transaction = transaction;
+			SqlDataReader reader = selectCommand.ExecuteReader();
 			// A missing object returns true and leaves procedureState unchanged. That state starts
 			// as Create, so Execute only runs the create statement.
-			bool tableExists = reader.Read();
+			bool objectExists = reader.Read();
 			reader.Close();
-			if (tableExists)
+			if (objectExists)
 			{
 				string command = "DECLARE @RC int " +
 								 "EXEC @RC = [dbo].[sp_helptext] @name";
 
-				SqlCommand command2 = new SqlCommand(command, connection);
-				command2.Parameters.AddWithValue("@name", name ?? string.Empty);
-				command2.Transaction = transaction;
-				SqlDataReader reader2 = command2.ExecuteReader();
+				SqlCommand helpTextCommand = new SqlCommand(command, connection);
+				helpTextCommand.Parameters.AddWithValue("@name", name ?? string.Empty);
+				helpTextCommand.Transaction = transaction;
+				SqlDataReader helpTextReader = helpTextCommand.ExecuteReader();
 				procedureState = State.Create;
 
 				StringBuilder buffer = new StringBuilder();
-				while (reader2.Read())
+				while (helpTextReader.Read())
 				{
-					buffer.Append(reader2["Text"].ToString());
+					buffer.Append(helpTextReader["Text"].ToString());
 				}
 				// sp_helptext returns the definition in chunks, which are joined and compared
 				// exactly. Any difference in whitespace or case therefore leads to a drop and
@@ -61,7 +61,7 @@ namespace DatabaseUpdater.DatabaseObjects
 				{
 					procedureState = State.Update;
 				}
-				reader2.Close();
+				helpTextReader.Close();
 				if (procedureState == State.Create || procedureState == State.Update)
 				{
 					return true;			

@@ -72,11 +72,11 @@ namespace DatabaseUpdater.VersionUpdates.Version_1050
                 }
 
                 // get the id from the name
-                int loaction = streamName.IndexOf(FOLDERLOCATION) + FOLDERLOCATION.Length;
+                int location = streamName.IndexOf(FOLDERLOCATION) + FOLDERLOCATION.Length;
 
-                int agarId = int.Parse(streamName.Substring(loaction, streamName.IndexOf("_", loaction) - loaction));
+                int agarId = int.Parse(streamName.Substring(location, streamName.IndexOf("_", location) - location));
 
-                loaction = streamName.IndexOf("_", loaction) + 1;
+                location = streamName.IndexOf("_", location) + 1;
 
                 AddChromogenicDefinition(Assembly.GetExecutingAssembly().GetManifestResourceStream(streamName), agarId, transaction);
             }

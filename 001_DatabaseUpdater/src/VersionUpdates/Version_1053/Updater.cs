@@ -35,8 +35,8 @@ namespace DatabaseUpdater.VersionUpdates.Version_1053
                 }
 
                 //Read ADD expressions
-                IDatabaseObject[] dbObjects1052 = UpdateEngine.ReadDatabaseUpdates("DatabaseUpdater.VersionUpdates.Version_1053.Scripts.xml", this.connection);
-                RunUpdates(dbObjects1052, transaction);
+                IDatabaseObject[] dbObjects = UpdateEngine.ReadDatabaseUpdates("DatabaseUpdater.VersionUpdates.Version_1053.Scripts.xml", this.connection);
+                RunUpdates(dbObjects, transaction);
 
                 AddChromogenicDefinitions(transaction);
 

@@ -133,11 +133,11 @@ namespace DatabaseUpdater.VersionUpdates.Version_108
                                 EXEC master..sp_addsrvrolemember @loginName, @rolename = N'sysadmin'
                             END";
 
-            DatabaseUpdater.DatabaseObjects.Query query105 = new DatabaseUpdater.DatabaseObjects.Query(connection);
+            DatabaseUpdater.DatabaseObjects.Query loginQuery = new DatabaseUpdater.DatabaseObjects.Query(connection);
             try
             {
-                query105.SetQuery(query);
-                if (!query105.Execute(null))
+                loginQuery.SetQuery(query);
+                if (!loginQuery.Execute(null))
                 {
                     UpdateEngine.Instance.LogMessage(string.Format("Problem updating Login: {0}", query));
                 }
@@ -155,8 +155,8 @@ namespace DatabaseUpdater.VersionUpdates.Version_108
 
             try
             {
-                query105.SetQuery(query);
-                if (!query105.Execute(null))
+                loginQuery.SetQuery(query);
+                if (!loginQuery.Execute(null))
                 {
                     UpdateEngine.Instance.LogMessage(string.Format("Problem updating Login: {0}", query));
                 }
@@ -174,8 +174,8 @@ namespace DatabaseUpdater.VersionUpdates.Version_108
 
             try
             {
-                query105.SetQuery(query);
-                if (!query105.Execute(null))
+                loginQuery.SetQuery(query);
+                if (!loginQuery.Execute(null))
                 {
                     UpdateEngine.Instance.LogMessage(string.Format("Problem updating Login: {0}", query));
                 }
