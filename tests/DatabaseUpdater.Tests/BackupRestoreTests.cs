@@ -10,7 +10,7 @@ namespace DatabaseUpdater.Tests
         const string VerifyProcedure = "CREATE PROCEDURE [dbo].[tools_verify_backup] @Filename varchar (500) AS declare @Result int begin restore verifyonly from disk = @Filename Return @@Error end";
 
         [Fact]
-        public void D3_CreateDatabaseMakesItOnceAndReportsAnUnreachableServer()
+        public void CreateDatabaseMakesItOnceAndReportsAnUnreachableServer()
         {
             string name = "Create" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Assert.True(UpdateEngine.CreateDatabase(Server.Name, name));
@@ -45,7 +45,7 @@ namespace DatabaseUpdater.Tests
         }
 
         [Fact]
-        public void D4_BackupWritesAVerifiedBackupSetAndD6_RestoreBringsTheRowBack()
+        public void BackupWritesAVerifiedBackupSetAndRestoreBringsTheRowBack()
         {
             using (MainForm form = FormOnNewDatabase(out string name, out string folder))
             {

@@ -11,23 +11,23 @@ namespace DatabaseUpdater.Tests
         static readonly string settingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Altevan\DatabaseUpdater\Settings\");
 
         [Fact]
-        public void D1_ArgumentsStoredInSettingsAreReadBackAndShown()
+        public void ArgumentsStoredInSettingsAreReadBackAndShown()
         {
             string server = CustomSettings.Instance.ServerName, database = CustomSettings.Instance.DatabaseName;
-            // As Program.Main does for /S:srvD1 /D:dbD1.
-            CustomSettings.Instance.ServerName = "srvD1";
-            CustomSettings.Instance.DatabaseName = "dbD1";
+            // As Program.Main does for /S:LAB01 /D:Shop.
+            CustomSettings.Instance.ServerName = "LAB01";
+            CustomSettings.Instance.DatabaseName = "Shop";
             CustomSettings.Instance.Save();
             try
             {
                 ApplicationSettingsManager reread = new ApplicationSettingsManager(settingsFolder, "ProtosSettings.xml");
-                Assert.Equal("srvD1", reread.GetSetting("ServerName"));
-                Assert.Equal("dbD1", reread.GetSetting("DatabaseName"));
+                Assert.Equal("LAB01", reread.GetSetting("ServerName"));
+                Assert.Equal("Shop", reread.GetSetting("DatabaseName"));
 
                 using (MainForm form = new MainForm())
                 {
-                    Assert.Equal("dbD1", FormDriver.Get<Label>(form, "labelDatabase").Text);
-                    Assert.Equal("srvD1", FormDriver.Get<Label>(form, "labelServer").Text);
+                    Assert.Equal("Shop", FormDriver.Get<Label>(form, "labelDatabase").Text);
+                    Assert.Equal("LAB01", FormDriver.Get<Label>(form, "labelServer").Text);
                     Assert.Equal(CustomSettings.Instance.BackupPath, FormDriver.Get<Label>(form, "labelBackupPath").Text);
                 }
             }
@@ -56,7 +56,7 @@ namespace DatabaseUpdater.Tests
         }
 
         [Fact]
-        public void D2_PathsDialogHandsBackWhatWasTyped()
+        public void PathsDialogHandsBackWhatWasTyped()
         {
             using (PathsDialog dlg = new PathsDialog())
             {

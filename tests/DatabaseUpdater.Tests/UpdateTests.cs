@@ -27,7 +27,7 @@ namespace DatabaseUpdater.Tests
         }
 
         [Fact]
-        public void D5_ANewDatabaseGetsAllStepsThenNeedsNothing()
+        public void ANewDatabaseGetsAllStepsThenNeedsNothing()
         {
             string name = Server.NewDatabase("Update");
             Assert.Equal(0, Update(name, out bool success));
@@ -124,7 +124,7 @@ namespace DatabaseUpdater.Tests
         }
 
         [Fact]
-        public void D7_InstallCreatesAndUpdatesTheDatabaseUnattended()
+        public void InstallCreatesAndUpdatesTheDatabaseUnattended()
         {
             string name = "Install" + Guid.NewGuid().ToString("N").Substring(0, 8);
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DatabaseUpdater.exe") + "\" /install /S:" + Server.Name + " /D:" + name) { UseShellExecute = false };

@@ -82,7 +82,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C1_LogStartsWithTheDateAndAssembliesThreeLevelsDeep()
+        public void LogStartsWithTheDateAndAssembliesThreeLevelsDeep()
         {
             Assert.StartsWith(DateTime.Now.ToString().Substring(0, 6), Log);
             Assert.Contains("+\t+\t", Log);
@@ -90,7 +90,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C2_ConnectLogsTheCameraAndEnablesTheControls()
+        public void ConnectLogsTheCameraAndEnablesTheControls()
         {
             Connect();
             Assert.Contains("GrabberConnection.Info.Name: ", Log);
@@ -103,7 +103,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C3_FrozenReadsAFrameAndLogsItsStatistics()
+        public void FrozenReadsAFrameAndLogsItsStatistics()
         {
             Connect();
             Assert.False(Get<Button>("m_SaveImageButton").Enabled);
@@ -114,7 +114,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C4_LiveCountsReadsUntilFrozen()
+        public void LiveCountsReadsUntilFrozen()
         {
             Connect();
             int ticks = 0;
@@ -128,7 +128,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C5_ExposureChangesTheNextFrame()
+        public void ExposureChangesTheNextFrame()
         {
             Connect();
             double before = FrozenMean();
@@ -138,7 +138,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C6_ZoomStepsScaleTheViewAroundItsCentre()
+        public void ZoomStepsScaleTheViewAroundItsCentre()
         {
             Connect();
             float fit = Math.Min((float)Display.ClientRectangleWithinBorders.Width / 640, (float)Display.ClientRectangleWithinBorders.Height / 480);
@@ -155,7 +155,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C7_TargetDrawsAndClearsFourBarsAroundTheCentre()
+        public void TargetDrawsAndClearsFourBarsAroundTheCentre()
         {
             Connect();
             CheckBox target = Get<CheckBox>("m_TargetCheckbox");
@@ -168,7 +168,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C8_SaveImageWritesA16BitTiffShiftedUpFrom12Bits()
+        public void SaveImageWritesA16BitTiffShiftedUpFrom12Bits()
         {
             Connect();
             FrozenMean();
@@ -193,7 +193,7 @@ namespace ProtocolCameraTest.Tests
         }
 
         [Fact]
-        public void C9_SaveLogWritesTheLogText()
+        public void SaveLogWritesTheLogText()
         {
             Connect();
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
