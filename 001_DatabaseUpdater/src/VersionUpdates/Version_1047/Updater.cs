@@ -285,8 +285,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1047
                             ALTER LOGIN [@loginName] WITH DEFAULT_DATABASE = master
                          END";
 
-            Query q = null;
-            q = new Query(connection);
+            Query q = new Query(connection);
             try
             {
                 q.SetQuery(query);
@@ -353,8 +352,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1047
                              END
                            END";
 
-            Query q = null;
-            q = new Query(connection);
+            Query q = new Query(connection);
             try
             {
                 q.SetQuery(query);

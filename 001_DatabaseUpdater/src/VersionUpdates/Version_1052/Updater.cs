@@ -25,8 +25,7 @@ namespace DatabaseUpdater.VersionUpdates.Version_1052
 
         public bool ExecuteUpdate()
         {
-            SqlTransaction transaction = null;
-            transaction = this.connection.BeginTransaction("UPDATING_TO_VERSION_" + VersionTo);
+            SqlTransaction transaction = this.connection.BeginTransaction("UPDATING_TO_VERSION_" + VersionTo);
             try
             {
                 if (_updateprogress != null)
